@@ -82,7 +82,7 @@ namespace IpPbx.WebAccess.Tools.Common
             }
         }
 
-        public static string GetIpPbxResponseMessage(IpPbxResponseCode responseCode)
+        public static string GetIpPbxResponseMessage(this IpPbxResponseCode responseCode)
         {
             var responseMessage = string.Empty;
 

@@ -1,5 +1,5 @@
 using System;
-using IpPbx.WebAccess.Tools.Common.IpPbxWeb;
+using static IpPbx.WebAccess.Tools.Common.IpPbxWeb;
 
 namespace IpPbx.WebAccess.Tools.Exceptions
 {

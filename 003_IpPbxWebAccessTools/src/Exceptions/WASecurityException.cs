@@ -1,4 +1,4 @@
-using IpPbx.WebAccess.Tools.Common.IpPbxWeb;
+using static IpPbx.WebAccess.Tools.Common.IpPbxWeb;
 
 namespace IpPbx.WebAccess.Tools.Exceptions
 {

@@ -32,7 +32,11 @@ namespace IpPbx.WebAccess.Contract
             /// <summary>
             /// Undefined state - no call forwarding settings
             /// </summary>
-            Undefined
+            Undefined,
+
+            BusyForwarding = Busy,
+            NoReplyForwarding = NoReply,
+            UnconditionalForwarding = Unconditional
         }
 
         /// <summary>

@@ -50,7 +50,9 @@ namespace IpPbx.WebAccess.Contract
             /// <summary>
             /// Passing Unknown to GetRefIdByEntityIdAndSiteId matches any entry type.
             /// </summary>
-            Unknown = -1
+            Unknown = -1,
+            GlobalPhonebook = GlobalPhonebookEntry,
+            PersonalPhonebook = PersonalPhonebookEntry
         }
 
 

@@ -12,6 +12,18 @@ namespace IpPbx.WebAccess.Contract
     public class PBXPhonebookEntry : IComparable
     {
         /// <summary>
+        /// Entry types as stored in Type: the numbers of PBXPhonebook.EntityType
+        /// </summary>
+        public enum ListType
+        {
+            Phonebook = PBXPhonebook.EntityType.GlobalPhonebookEntry,
+            User = PBXPhonebook.EntityType.User,
+            Group = PBXPhonebook.EntityType.Group,
+            LocalPhonebook = PBXPhonebook.EntityType.PersonalPhonebookEntry,
+            Site = PBXPhonebook.EntityType.Site
+        }
+
+        /// <summary>
         /// Qualified ID for online state
         /// </summary>
         public string QualifiedId { get; set; }

@@ -9,6 +9,20 @@ namespace IpPbx.WebAccess.Contract
 	public class PBXPhonebookStateEntry
 	{
         /// <summary>
+        /// State IDs, numbered as IpPbxUtilities.UserState; 3 (Unknown) is the initial state
+        /// </summary>
+        public enum States
+        {
+            Offline = 0,
+            Available = 1,
+            Busy = 2,
+            Unknown = 3,
+            Away = 4,
+            DoNotDisturb = 5,
+            InMeeting = 6
+        }
+
+        /// <summary>
         /// ID of user
         /// </summary>
         public int UserId { get; set; }

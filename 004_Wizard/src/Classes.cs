@@ -50,6 +50,10 @@ namespace Wizard
         /// </summary>
         private const string magicString = "<encryption-key>";
 
+        public Config(string appPath) : this(appPath, false)
+        {
+        }
+
         public Config(string appPath, bool isDebugMode)
         {
             this.SelectedIISWebsite = String.Empty;
@@ -98,14 +102,14 @@ namespace Wizard
                         // The unreadable file is renamed, not deleted, with a timestamp in its
                         // name, for example datacollector1700000000.config.corrupt. That leaves
                         // the path free, so the existence check below then creates defaults.
-                        File.Move(xmlPath, WAConfigWizard.ConfigData.Directories.DataCollector + "\\datacollector" + IpPbxUtilities.GetUnixTimestamp(DateTime.Now).ToString() + ".config.corrupt");
+                        File.Move(xmlPath, Path.Combine(WAConfigWizard.ConfigData.Directories.DataCollector, "datacollector" + IpPbxUtilities.GetUnixTimestamp(DateTime.Now).ToString() + ".config.corrupt"));
                         MessageBox.Show(WAConfigWizard.GetLanguageString("MSG_DATACOLLECTOR_CONFIG_CORRUPT"), WAConfigWizard.GetLanguageString("MSG_TITLE_ERROR"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
 
                 // This check runs again after the catch block above, so a file moved aside there
                 // falls into the defaults branch on the same call.
-                if (!File.Exists(WAConfigWizard.ConfigData.Directories.DataCollector + "\\datacollector.config"))
+                if (!File.Exists(Path.Combine(WAConfigWizard.ConfigData.Directories.DataCollector, "datacollector.config")))
                 {
                     _log.TraceWarning("readDCSettings", "DataCollector Configuration file not found -> Using default values");
                     // Clears any rows that were only partly loaded from a corrupt file before the
@@ -157,7 +161,7 @@ namespace Wizard
                     this.DCSettings.Logins[i].Password = IpPbxUtilities.EncryptString(this.DCSettings.Logins[i].Password, magicString);
                 }
 
-                this.DCSettings.WriteXml(WAConfigWizard.ConfigData.Directories.DataCollector + "\\datacollector.config");
+                this.DCSettings.WriteXml(Path.Combine(WAConfigWizard.ConfigData.Directories.DataCollector, "datacollector.config"));
 
                 for (int i = 0; i < this.DCSettings.Logins.Rows.Count; i++)
                 {
@@ -190,7 +194,7 @@ namespace Wizard
             doc.XmlResolver = null;
             try
             {
-                string xmlPath = Path.Combine(WAConfigWizard.ConfigData.Directories.DataCollector, "Web.config");
+                string xmlPath = Path.Combine(WAConfigWizard.ConfigData.Directories.DataCollector, "web.config");
                 if (!File.Exists(xmlPath))
                 {
                     WAConfigWizard.ErrorOccured = true;
@@ -239,7 +243,7 @@ namespace Wizard
             doc.XmlResolver = null;
             try
             {
-                string xmlPath = Path.Combine(WAConfigWizard.ConfigData.Directories.DataCollector, "Web.config");
+                string xmlPath = Path.Combine(WAConfigWizard.ConfigData.Directories.DataCollector, "web.config");
                 if (!File.Exists(xmlPath))
                 {
                     WAConfigWizard.ErrorOccured = true;
@@ -485,17 +489,15 @@ namespace Wizard
             int slashPos = 0;
             this.ConfigWizard = appPath;
 
-            slashPos = this.ConfigWizard.LastIndexOf("\\");
-            // appPath must contain at least two backslashes. Otherwise LastIndexOf returns -1 and
-            // Substring throws.
-            this.ConfigWizard = this.ConfigWizard.Substring(0, slashPos);
+            // appPath must lie at least two folders deep. Otherwise Root is null and Path.Combine
+            // throws.
+            this.ConfigWizard = Path.GetDirectoryName(this.ConfigWizard);
 
-            slashPos = this.ConfigWizard.LastIndexOf("\\");
-            this.Root = this.ConfigWizard.Substring(0, slashPos);
+            this.Root = Path.GetDirectoryName(this.ConfigWizard);
             this.Logs = String.Empty;
 
-            this.WebPath = Root + "\\www";
-            this.DataCollector = Root + "\\www\\ippbxdc";
+            this.WebPath = Path.Combine(Root, "www");
+            this.DataCollector = Path.Combine(Root, "www", "ippbxdc");
 
             // In debug mode the logs and datacollector.config are kept next to the executable,
             // while WebPath still points under Root.

@@ -1,4 +1,3 @@
-using IpPbxCDSClientLib;
 using System;
 using System.ComponentModel;
 using System.Drawing;

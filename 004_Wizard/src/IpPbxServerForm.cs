@@ -5,9 +5,6 @@ using System.Windows.Forms;
 
 using IpPbx.WebAccess.Tools.Common;
 
-using IpPbxCDS;
-using IpPbxCDS.ConfigurationData;
-
 namespace Wizard
 {
     public partial class IpPbxServerForm : Form

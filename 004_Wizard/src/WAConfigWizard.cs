@@ -388,7 +388,7 @@ namespace Wizard
         XmlDocument xmlFile = new XmlDocument();
         // A null resolver means external DTDs and entities are not fetched while loading.
         xmlFile.XmlResolver = null;
-        xmlFile.Load(ConfigData.Directories.ConfigWizard + "\\WAConfigWizard.exe.config");
+        xmlFile.Load(Path.Combine(ConfigData.Directories.ConfigWizard, "WAConfigWizard.exe.config"));
         XmlNode configNode = xmlFile.SelectSingleNode("/configuration/applicationSettings/SWConfigDataSharedLib.Properties.Settings");
 
         // Settings are read by position, not by name. Reordering the setting entries in the config
@@ -406,7 +406,7 @@ namespace Wizard
         }
 
         // Example: with OemType "Velvodex", the logs go to CommonApplicationData\Velvodex\Traces.
-        ConfigData.Directories.Logs = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + ConfigData.OemType + "\\Traces";
+        ConfigData.Directories.Logs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ConfigData.OemType, "Traces");
 
         _log.TraceInfo("ReadAppConfig", "Application Configuration loaded -> {0} / {1} / {2}", ConfigData.OemType, ConfigData.OemProduct, ConfigData.Language);
 

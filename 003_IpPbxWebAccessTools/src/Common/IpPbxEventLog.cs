@@ -134,6 +134,7 @@ namespace IpPbx.WebAccess.Tools.Common
         public enum IpPbxService
         {
             IpPbxDC = 0,
+            DataCollector = IpPbxDC,
         }
         #endregion
     }

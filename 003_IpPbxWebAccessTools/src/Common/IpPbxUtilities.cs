@@ -41,7 +41,12 @@ namespace IpPbx.WebAccess.Tools.Common
             Speaking = 2,
             Unknown = 3,
             Away = 4,
-            DoNotDisturb = 5
+            DoNotDisturb = 5,
+            Ringing = 7,
+            NumberBlocked = 8,
+            Undefined = Invalid,
+            Offline = LoggedOff,
+            InOffice = Available
         }
 
         public enum WorkerState
@@ -51,7 +56,18 @@ namespace IpPbx.WebAccess.Tools.Common
             Stopping = 2,
             Stopped = 3,
             Failure = 4,
-            Retrying = 5
+            Retrying = 5,
+            // The same states under the names the DataCollector's workers use
+            Busy = Starting,
+            Unknown = Starting,
+            OK = Started,
+            Ready = Started,
+            Running = Started,
+            WaitingForStart = Stopped,
+            Error = Failure,
+            Failed = Failure,
+            Dead = Failure,
+            Reconnecting = Retrying
         }
         #endregion
 

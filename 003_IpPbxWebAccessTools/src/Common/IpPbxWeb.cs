@@ -35,7 +35,25 @@ namespace IpPbx.WebAccess.Tools.Common
             InternalServerError = 500,
             ServiceUnavailable = 503,
             ServerConnectionLost = 570,
-            InsufficientPermissions = 571
+            InsufficientPermissions = 571,
+
+            // The same codes under the names the DataCollector uses
+            e400 = BadRequest,
+            e404 = NotFound,
+            e470 = AuthenticationFailed,
+            e471 = AccountLocked,
+            e472 = IpPbxLoginNotAllowed,
+            e475 = LicenseMissing,
+            e478 = AuthenticationFailedAndLocked,
+            e500 = InternalServerError,
+            e570 = ServerConnectionLost,
+            e571 = InsufficientPermissions,
+            PasswordWarning = PasswordExpired,
+            UnsupportedAppVersion = AppVersionNotSupportedOrInvalid,
+            RetrieveFullPhonebook = PhonebookReloadRequired,
+            EntryNotFound = NotFound,
+            NumberSetupDenied = BadUserConfig,
+            Unknown = InternalServerError
         }
         #endregion
 

@@ -723,7 +723,7 @@ namespace IpPbx.WebAccess.DataCollector
 								Phonebook.Data.Remove(removedRefId);
 							}
 							//Check for numbers
-							else if(Phonebook.GetKeysByNumberRefId(removedRefId, ref phonebookEntryRefId, ref internalNumberRefId, ref numberType))
+							else if(Phonebook.GetKeysByNumberRefId(removedRefId, out phonebookEntryRefId, out internalNumberRefId, out numberType))
 							{
 								// A match with unset keys cannot be located safely, so it is
 								// skipped. It is also not added to _deletedEntries, so it will be
@@ -969,7 +969,7 @@ namespace IpPbx.WebAccess.DataCollector
 				    {
               // A known RefId is an update or a hide. An unknown one is a new number and goes
               // through the owner lookup.
-              if(Phonebook.GetKeysByInternalNumberRefId(dataEntry.m_lRefID, ref phonebookEntryRefId))
+              if(Phonebook.GetKeysByInternalNumberRefId(dataEntry.m_lRefID, out phonebookEntryRefId))
               {
                 if(dataEntry.m_bHide)
                 {
@@ -995,7 +995,7 @@ namespace IpPbx.WebAccess.DataCollector
                   }
                   else
                   {
-								    Phonebook.Data[refId].AddInternalNumber((Int64) dataEntry.m_lRefID, (Int64) dataEntry.m_iInternalNumberId, dataEntry.m_strNumber);
+								    Phonebook.Data[refId].AddInternalNumber((Int64) dataEntry.m_lRefID, dataEntry.m_iInternalNumberId, dataEntry.m_strNumber);
 								    _log.TraceInfo("UpdatePBXPhonebook", "Internal Number added -> " + dataEntry.m_strNumber + " -> R " + dataEntry.m_lRefID + " / E " + dataEntry.m_EntityID.m_iEntityID + " / S " + dataEntry.m_EntityID.m_iSiteID);
                   }
 							  }
@@ -1015,7 +1015,7 @@ namespace IpPbx.WebAccess.DataCollector
 				    {
               // This is the same pattern as internal numbers, with the test inverted: the
               // not-found case is handled first.
-              if(!Phonebook.GetKeysByPublicNumberRefId(dataEntry.m_lRefID, ref phonebookEntryRefId, ref internalNumberRefId))
+              if(!Phonebook.GetKeysByPublicNumberRefId(dataEntry.m_lRefID, out phonebookEntryRefId, out internalNumberRefId))
               {
 							  refId = Phonebook.GetRefIdByEntityIdAndSiteId(dataEntry.m_EntityID.m_iEntityID, (int) dataEntry.m_EntityID.m_iSiteID, GetConvertedEntityType(dataEntry.m_EntityID.m_eQualifiedEntityType));
 							  if(refId > -1)
@@ -1026,7 +1026,7 @@ namespace IpPbx.WebAccess.DataCollector
                   }
                   else
                   {
-								    Phonebook.Data[refId].AddPublicNumber((Int64) dataEntry.m_lRefID, (Int64) dataEntry.m_iInternalNumberId, dataEntry.m_strNumber);
+								    Phonebook.Data[refId].AddPublicNumber((Int64) dataEntry.m_lRefID, dataEntry.m_iInternalNumberId, dataEntry.m_strNumber);
 								    _log.TraceInfo("UpdatePBXPhonebook", "Public Number added ({0} / Ref {1} / Site {2})", dataEntry.m_strNumber, dataEntry.m_lRefID, dataEntry.m_EntityID.m_iSiteID);
                   }
 							  }
@@ -1059,7 +1059,7 @@ namespace IpPbx.WebAccess.DataCollector
 				    {
               // The stored number type decides which collection an update or hide touches. A type
               // not covered by the branches below is ignored.
-              if(Phonebook.GetKeysByNumberRefId(dataEntry.m_lRefID, ref phonebookEntryRefId, ref internalNumberRefId, ref numberType))
+              if(Phonebook.GetKeysByNumberRefId(dataEntry.m_lRefID, out phonebookEntryRefId, out internalNumberRefId, out numberType))
               {
                 if(dataEntry.m_bHide)
                 {
@@ -1109,10 +1109,10 @@ namespace IpPbx.WebAccess.DataCollector
                     // ExternalInternal.
                     if(!dataEntry.m_strNumber.StartsWith("+") && !dataEntry.m_strNumber.Contains("@"))
                     {
-								      Phonebook.Data[refId].AddExternalNumber((Int64) dataEntry.m_lRefID, (Int64) dataEntry.m_EntityID.m_iEntityID, dataEntry.m_strNumber, PBXPhonebook.NumberType.ExternalInternal);
+								      Phonebook.Data[refId].AddExternalNumber((Int64) dataEntry.m_lRefID, dataEntry.m_EntityID.m_iEntityID, dataEntry.m_strNumber, PBXPhonebook.NumberType.ExternalInternal);
 								      _log.TraceInfo("UpdatePBXPhonebook", "ExternalInternal Number added '{0}' (R{1} / E{2} / S{3})", dataEntry.m_strNumber, dataEntry.m_lRefID, dataEntry.m_EntityID.m_iEntityID, dataEntry.m_EntityID.m_iSiteID);
                     }
-                    else if(!Phonebook.Data[refId].AddExternalNumber((Int64) dataEntry.m_lRefID, (Int64) dataEntry.m_EntityID.m_iEntityID, dataEntry.m_strNumber, PBXPhonebook.NumberType.ExternalPublic))
+                    else if(!Phonebook.Data[refId].AddExternalNumber((Int64) dataEntry.m_lRefID, dataEntry.m_EntityID.m_iEntityID, dataEntry.m_strNumber, PBXPhonebook.NumberType.ExternalPublic))
                     {
                       Phonebook.Data[refId].AddUnassignedExternalPublicNumber(dataEntry.m_lRefID, dataEntry.m_strNumber);
 								      _log.TraceInfo("UpdatePBXPhonebook", "UnassignedExternalPublicNumber Number added '{0}' (R{1} / E{2} / S{3})", dataEntry.m_strNumber, dataEntry.m_lRefID, dataEntry.m_EntityID.m_iEntityID, dataEntry.m_EntityID.m_iSiteID);

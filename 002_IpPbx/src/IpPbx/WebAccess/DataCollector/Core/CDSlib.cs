@@ -1308,6 +1308,7 @@ namespace IpPbx.WebAccess.DataCollector.Core
                 {
                     // The hash and the conversion both read from this same stream, in this order.
                     pictureHash = IpPbxUtilities.GetMD5Hash(fileStream);
+                    fileStream.Position = 0;
 
                     MemoryStream pictureMemoryStream = IpPbxUtilities.ConvertImage(fileStream, System.Drawing.Imaging.ImageFormat.Png);
                     base64String = IpPbxUtilities.GetBase64String(pictureMemoryStream);

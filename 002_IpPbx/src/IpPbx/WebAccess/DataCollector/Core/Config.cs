@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Diagnostics;
 using IpPbx.WebAccess.Contract;
 using IpPbx.WebAccess.Tools.Common;
-using IpPbx.WebAccess.Tools.Caching;
 using IpPbx.WebAccess.Tools.Exceptions;
 
 using SWConfigDataSharedLib;
@@ -51,7 +50,7 @@ namespace IpPbx.WebAccess.DataCollector.Core
             OemLanguage = string.Empty;
             OemProduct = string.Empty;
             OemType = string.Empty;
-            Settings = new Core.Settings();
+            Settings = new Settings();
             MachineInfo = new MachineInfo();
 	        IpPbxServerList = new IpPbxServer();
         }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using IpPbx.WebAccess.Contract;
 using System.Collections.Generic;
 using IpPbx.WebAccess.Tools.Common;
-using IpPbx.WebAccess.Tools.Caching;
 using IpPbx.WebAccess.Tools.Exceptions;
 using System.Text.RegularExpressions;
 using System.IO;
@@ -11,7 +10,6 @@ using System.IO;
 using SWConfigDataSharedLib;
 using SWConfigDataSharedLib.Tracing;
 using SWConfigDataSharedLib.Exceptions;
-using IpPbx.WebAccess.Tools.Extensions;
 
 namespace IpPbx.WebAccess.DataCollector.Store
 {

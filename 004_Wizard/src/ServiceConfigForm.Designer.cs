@@ -1,6 +1,6 @@
 namespace Wizard
 {
-    partial class frmDataCollector
+    partial class ServiceConfigForm
     {
         private System.ComponentModel.IContainer components = null;
 
@@ -14,7 +14,7 @@ namespace Wizard
 
         private void InitializeComponent()
         {
-            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(frmDataCollector));
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ServiceConfigForm));
             this.pbxBanner = new System.Windows.Forms.PictureBox();
             this.cmdNext = new System.Windows.Forms.Button();
             this.cmdCancel = new System.Windows.Forms.Button();
@@ -156,7 +156,7 @@ namespace Wizard
             this.lblSubHeader.ForeColor = System.Drawing.Color.Black;
             this.lblSubHeader.Name = "lblSubHeader";
             // 
-            // frmDataCollector
+            // ServiceConfigForm
             // 
             this.AcceptButton = this.cmdNext;
             resources.ApplyResources(this, "$this");
@@ -172,12 +172,11 @@ namespace Wizard
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
-            this.Name = "frmDataCollector";
+            this.Name = "ServiceConfigForm";
             this.ShowInTaskbar = false;
             this.TopMost = true;
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.frmDataCollector_FormClosing);
-            this.Load += new System.EventHandler(this.frmDataCollector_Load);
-            this.VisibleChanged += new System.EventHandler(this.frmDataCollector_VisibleChanged);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.ServiceConfigForm_FormClosing);
+            this.Load += new System.EventHandler(this.ServiceConfigForm_Load);
             ((System.ComponentModel.ISupportInitialize)(this.pbxBanner)).EndInit();
             this.pnlMain.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.dgvServer)).EndInit();

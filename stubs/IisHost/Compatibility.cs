@@ -1,0 +1,230 @@
+// Stand-in for what IIS gives a WCF service in ASP.NET compatibility mode, which Mono's WCF under
+// ASP.NET lacks: HttpContext.Current inside operations, the session, an empty reply for void
+// operations, and the service behaviour dataContractSerializer. Registrations adds these to the
+// served copy of web.config.
+using System;
+using System.Configuration;
+using System.Reflection;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Configuration;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.ServiceModel.Web;
+using System.Web;
+using System.Web.SessionState;
+using System.Xml;
+
+namespace IisHost
+{
+    /// <summary>Makes ASP.NET load the session for .svc requests.</summary>
+    public class SessionModule : IHttpModule
+    {
+        public void Init(HttpApplication application)
+        {
+            application.PostMapRequestHandler += (sender, e) =>
+            {
+                HttpContext context = application.Context;
+                if (context.Handler != null && !(context.Handler is IRequiresSessionState)
+                    && context.Request.FilePath.EndsWith(".svc", StringComparison.OrdinalIgnoreCase))
+                {
+                    context.Handler = new SessionHandler(context.Handler);
+                }
+            };
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class SessionHandler : IHttpHandler, IRequiresSessionState
+    {
+        private readonly IHttpHandler _handler;
+
+        public SessionHandler(IHttpHandler handler)
+        {
+            _handler = handler;
+        }
+
+        public bool IsReusable { get { return false; } }
+
+        public void ProcessRequest(HttpContext context)
+        {
+            _handler.ProcessRequest(context);
+        }
+    }
+
+    public class HttpContextBehaviorElement : BehaviorExtensionElement
+    {
+        public override Type BehaviorType { get { return typeof(HttpContextBehavior); } }
+
+        protected override object CreateBehavior()
+        {
+            return new HttpContextBehavior();
+        }
+    }
+
+    public class HttpContextBehavior : IEndpointBehavior
+    {
+        public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+        {
+            foreach (DispatchOperation operation in endpointDispatcher.DispatchRuntime.Operations)
+            {
+                OperationDescription description = endpoint.Contract.Operations.Find(operation.Name);
+                bool isVoid = description != null && description.SyncMethod != null && description.SyncMethod.ReturnType == typeof(void);
+                operation.CallContextInitializers.Add(new HttpContextInitializer(isVoid));
+            }
+        }
+
+        public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
+        {
+        }
+
+        public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
+        {
+        }
+
+        public void Validate(ServiceEndpoint endpoint)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The service behaviour dataContractSerializer. Mono's own element makes an endpoint behaviour,
+    /// which its service host cannot take as a service behaviour; this one sets the same values on
+    /// the serializer of every operation.
+    /// </summary>
+    public class DataContractSerializerElement : BehaviorExtensionElement
+    {
+        [ConfigurationProperty("maxItemsInObjectGraph", DefaultValue = 65536)]
+        public int MaxItemsInObjectGraph { get { return (int)this["maxItemsInObjectGraph"]; } }
+
+        [ConfigurationProperty("ignoreExtensionDataObject", DefaultValue = false)]
+        public bool IgnoreExtensionDataObject { get { return (bool)this["ignoreExtensionDataObject"]; } }
+
+        public override Type BehaviorType { get { return typeof(DataContractSerializerBehavior); } }
+
+        protected override object CreateBehavior()
+        {
+            return new DataContractSerializerBehavior { MaxItemsInObjectGraph = MaxItemsInObjectGraph, IgnoreExtensionDataObject = IgnoreExtensionDataObject };
+        }
+    }
+
+    public class DataContractSerializerBehavior : IServiceBehavior
+    {
+        public int MaxItemsInObjectGraph;
+        public bool IgnoreExtensionDataObject;
+
+        public void ApplyDispatchBehavior(ServiceDescription serviceDescription, System.ServiceModel.ServiceHostBase serviceHostBase)
+        {
+            foreach (ServiceEndpoint endpoint in serviceDescription.Endpoints)
+            {
+                foreach (OperationDescription operation in endpoint.Contract.Operations)
+                {
+                    var serializer = operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
+                    if (serializer != null)
+                    {
+                        serializer.MaxItemsInObjectGraph = MaxItemsInObjectGraph;
+                        serializer.IgnoreExtensionDataObject = IgnoreExtensionDataObject;
+                    }
+                }
+            }
+        }
+
+        public void AddBindingParameters(ServiceDescription serviceDescription, System.ServiceModel.ServiceHostBase serviceHostBase,
+            System.Collections.ObjectModel.Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
+        {
+        }
+
+        public void Validate(ServiceDescription serviceDescription, System.ServiceModel.ServiceHostBase serviceHostBase)
+        {
+        }
+    }
+
+    /// <summary>Sets the request's HttpContext for the operation and restores the previous one after it.</summary>
+    public class HttpContextInitializer : ICallContextInitializer
+    {
+        private const BindingFlags Field = BindingFlags.Instance | BindingFlags.NonPublic;
+        private readonly bool _isVoid;
+
+        public HttpContextInitializer(bool isVoid)
+        {
+            _isVoid = isVoid;
+        }
+
+        public object BeforeInvoke(System.ServiceModel.InstanceContext instanceContext, System.ServiceModel.IClientChannel channel, Message message)
+        {
+            HttpContext previous = HttpContext.Current;
+            object requestContext = System.ServiceModel.OperationContext.Current.RequestContext;
+            object info = requestContext.GetType().GetField("context", Field).GetValue(requestContext);
+            HttpContext.Current = (HttpContext)info.GetType().GetField("ctx", Field).GetValue(info);
+            if (_isVoid)
+            {
+                WebOperationContext.Current.OutgoingResponse.SuppressEntityBody = true;
+            }
+            return previous;
+        }
+
+        public void AfterInvoke(object correlationState)
+        {
+            HttpContext.Current = (HttpContext)correlationState;
+        }
+    }
+
+    /// <summary>Adds the module and the behaviours to a web.config, where missing.</summary>
+    public static class Registrations
+    {
+        public const string EndpointBehavior = "webHttpBindingBehaviour";
+        public const string ExtensionName = "iisHostHttpContext";
+
+        public static void AddTo(string webConfig)
+        {
+            var doc = new XmlDocument();
+            doc.Load(webConfig);
+            XmlElement root = doc.DocumentElement;
+            bool changed = false;
+
+            XmlElement web = Child(root, "system.web", null, null, ref changed);
+            // IIS's default; Mono's own default (Forms) turns an Unauthorized answer into a redirect.
+            XmlElement authentication = Child(web, "authentication", null, null, ref changed);
+            if (!authentication.HasAttribute("mode"))
+            {
+                authentication.SetAttribute("mode", "Windows");
+            }
+            XmlElement modules = Child(web, "httpModules", null, null, ref changed);
+            Child(modules, "add", "name", "IisHostSession", ref changed).SetAttribute("type", typeof(SessionModule).FullName + ", IisHost");
+
+            XmlElement model = Child(root, "system.serviceModel", null, null, ref changed);
+            XmlElement extensions = Child(Child(model, "extensions", null, null, ref changed), "behaviorExtensions", null, null, ref changed);
+            Child(extensions, "add", "name", ExtensionName, ref changed).SetAttribute("type", typeof(HttpContextBehaviorElement).AssemblyQualifiedName);
+            Child(extensions, "remove", "name", "dataContractSerializer", ref changed);
+            Child(extensions, "add", "name", "dataContractSerializer", ref changed).SetAttribute("type", typeof(DataContractSerializerElement).AssemblyQualifiedName);
+
+            XmlElement behaviors = Child(Child(model, "behaviors", null, null, ref changed), "endpointBehaviors", null, null, ref changed);
+            Child(Child(behaviors, "behavior", "name", EndpointBehavior, ref changed), ExtensionName, null, null, ref changed);
+
+            if (changed)
+            {
+                doc.Save(webConfig);
+            }
+        }
+
+        private static XmlElement Child(XmlElement parent, string name, string key, string value, ref bool changed)
+        {
+            foreach (XmlNode node in parent.ChildNodes)
+            {
+                if (node.Name == name && (key == null || ((XmlElement)node).GetAttribute(key) == value))
+                {
+                    return (XmlElement)node;
+                }
+            }
+            XmlElement element = parent.OwnerDocument.CreateElement(name);
+            if (key != null)
+            {
+                element.SetAttribute(key, value);
+            }
+            changed = true;
+            return (XmlElement)parent.AppendChild(element);
+        }
+    }
+}

@@ -1,0 +1,167 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using Xunit;
+using static IpPbx.WebAccess.Tools.Common.IpPbxWeb;
+
+namespace Tests
+{
+    /// <summary>
+    /// The IIS stand-in on a free loopback port, serving a copy of the built DataCollector folder
+    /// (build/www/ippbxdc) with its WebPath moved to the copy, on a copy of the sample PBX data.
+    /// </summary>
+    public class DataCollectorHost : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "dc-" + Guid.NewGuid().ToString("N"));
+        private readonly Process _host;
+        public readonly string Url;
+
+        public DataCollectorHost()
+        {
+            var repository = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).FullName;
+            while (!File.Exists(Path.Combine(repository, "Backend.sln")))
+            {
+                repository = Path.GetDirectoryName(repository.TrimEnd('/'));
+            }
+            string www = Path.Combine(_root, "www"), app = Path.Combine(www, "ippbxdc");
+            foreach (string file in Directory.GetFiles(Path.Combine(repository, "build", "www", "ippbxdc"), "*", SearchOption.AllDirectories))
+            {
+                string copy = app + file.Substring(Path.Combine(repository, "build", "www", "ippbxdc").Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            Directory.CreateDirectory(Path.Combine(www, "userpics", "ippbx"));
+            Directory.CreateDirectory(Path.Combine(www, "userpics", "custom"));
+            var config = new XmlDocument();
+            config.Load(Path.Combine(app, "datacollector.config"));
+            config.SelectSingleNode("/Settings/General/WebPath").InnerText = www;
+            config.Save(Path.Combine(app, "datacollector.config"));
+            File.Copy(Path.Combine(repository, "stubs", "SWConfigDataClientLib", "pbx-sample.xml"), Path.Combine(_root, "pbx-data.xml"));
+
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Url = "http://127.0.0.1:" + port + "/iwa/ippbxdc/main.svc/";
+
+            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" {2}",
+                Path.Combine(repository, "stubs", "IisHost", "bin", "Debug", "net48", "IisHost.exe"), app, port));
+            start.UseShellExecute = false;
+            start.EnvironmentVariables["PBX_DATA_FILE"] = Path.Combine(_root, "pbx-data.xml");
+            _host = Process.Start(start);
+
+            // The service answers ServiceUnavailable until its workers have started.
+            for (int i = 0; i < 120 && Get(new HttpClient(), "GetServerList").StatusCode != HttpStatusCode.OK; i++)
+            {
+                Thread.Sleep(1000);
+            }
+        }
+
+        public HttpResponseMessage Get(HttpClient client, string call)
+        {
+            try
+            {
+                return client.GetAsync(Url + call).Result;
+            }
+            catch (AggregateException)
+            {
+                return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+            }
+        }
+
+        public void Dispose()
+        {
+            _host.Kill();
+            _host.WaitForExit();
+            Directory.Delete(_root, true);
+        }
+    }
+
+    public class DataCollectorHttpTests : IClassFixture<DataCollectorHost>
+    {
+        private readonly DataCollectorHost _host;
+
+        public DataCollectorHttpTests(DataCollectorHost host)
+        {
+            _host = host;
+        }
+
+        /// <summary>A client that keeps its session cookie across requests.</summary>
+        private static HttpClient Session()
+        {
+            return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
+        }
+
+        private static IpPbxResponseCode Code(HttpResponseMessage response)
+        {
+            return (IpPbxResponseCode)Enum.Parse(typeof(IpPbxResponseCode), response.Headers.GetValues("X-IpPbxResponseCode").Single());
+        }
+
+        private HttpResponseMessage Login(HttpClient session, string hashedPassword, string appVersion)
+        {
+            string json = "{\"Username\":\"administrator\",\"HashedPassword\":\"" + hashedPassword +
+                          "\",\"ServerId\":0,\"AppVersion\":\"" + appVersion + "\"}";
+            return session.PostAsync(_host.Url + "Login", new StringContent(json, Encoding.UTF8, "application/json")).Result;
+        }
+
+        private static string Hash(string text)
+        {
+            byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text));
+            return string.Concat(hash.Select(b => b.ToString("x2")));
+        }
+
+        [Fact]
+        public void ServerListNamesTheConfiguredServer()
+        {
+            HttpResponseMessage response = _host.Get(new HttpClient(), "GetServerList");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("<Name>IpPbx</Name>", response.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void LoginChecksNonceVersionAndPasswordBeforeTheLicence()
+        {
+            HttpClient session = Session();
+            Assert.Equal(IpPbxResponseCode.BadRequest, Code(Login(session, Hash("x"), "9.20")));
+            Assert.Equal(IpPbxResponseCode.UnsupportedAppVersion, Code(Login(session, Hash("x"), "9.19")));
+
+            string nonce = XElementText(_host.Get(session, "GetNonce"));
+            Assert.Equal(IpPbxResponseCode.e470, Code(Login(session, Hash(nonce + "wrong"), "9.20")));
+            HttpResponseMessage refused = Login(session, Hash(nonce + "Admin#2026"), "9.20");
+            Assert.Equal(IpPbxResponseCode.e475, Code(refused));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        }
+
+        [Fact]
+        public void DestinationNumberAnswersTheTestIdAndRefusesAnUnknownOne()
+        {
+            HttpResponseMessage test = _host.Get(new HttpClient(), "GetDestinationNumber?id=test");
+            Assert.Equal(HttpStatusCode.OK, test.StatusCode);
+            Assert.Equal(IpPbxResponseCode.OK, Code(test));
+            Assert.Equal(IpPbxResponseCode.BadRequest, Code(_host.Get(new HttpClient(), "GetDestinationNumber?id=unknown")));
+        }
+
+        [Fact]
+        public void CallsBehindLoginAnswerUnauthorizedWithoutIt()
+        {
+            HttpResponseMessage response = _host.Get(Session(), "GetForwardings");
+            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+            Assert.Equal(IpPbxResponseCode.Unauthorized, Code(response));
+        }
+
+        private static string XElementText(HttpResponseMessage response)
+        {
+            var document = new XmlDocument();
+            document.LoadXml(response.Content.ReadAsStringAsync().Result);
+            return document.DocumentElement.InnerText;
+        }
+    }
+}

@@ -74,6 +74,7 @@ namespace IisHost
                 bool isVoid = description != null && description.SyncMethod != null && description.SyncMethod.ReturnType == typeof(void);
                 operation.CallContextInitializers.Add(new HttpContextInitializer(isVoid));
             }
+            endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(new FaultReply());
         }
 
         public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
@@ -168,6 +169,24 @@ namespace IisHost
         public void AfterInvoke(object correlationState)
         {
             HttpContext.Current = (HttpContext)correlationState;
+        }
+    }
+
+    /// <summary>
+    /// Answers a request that fails outside the operation (a body that does not fit its parameters)
+    /// with an empty 400 reply, as IIS does; Mono cannot write the fault and ends the process.
+    /// </summary>
+    public class FaultReply : IErrorHandler
+    {
+        public bool HandleError(Exception error)
+        {
+            WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.BadRequest;
+            WebOperationContext.Current.OutgoingResponse.SuppressEntityBody = true;
+            return true;
+        }
+
+        public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+        {
         }
     }
 

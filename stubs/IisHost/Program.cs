@@ -62,8 +62,11 @@ namespace IisHost
                 }
                 var body = new MemoryStream();
                 request.InputStream.CopyTo(body);
+                // Mono's WCF reads an empty body by its content type and ends the process when that
+                // fails; as raw data it is read as the empty message IIS would give.
+                string contentType = body.Length == 0 ? "application/octet-stream" : request.ContentType;
                 Reply reply = host.Process(request.HttpMethod, path.Substring(VirtualPath.Length + 1),
-                    request.Url.Query.TrimStart('?'), request.Headers["Cookie"], request.ContentType, body.ToArray());
+                    request.Url.Query.TrimStart('?'), request.Headers["Cookie"], contentType, body.ToArray());
 
                 response.StatusCode = reply.Status;
                 response.StatusDescription = reply.StatusText;

@@ -625,7 +625,7 @@ namespace IpPbx.WebAccess.DataCollector.Core
                     _log.TraceVerbose("CheckUserCredentials", UserData.GetTraceText(HttpContext.Current.Session.SessionID));
 
                 // An expired password still leaves the session authenticated. Only the response
-                // code differs: PasswordExpired when the strong password policy is enabled,
+                // code differs: PasswordExpiredAndPolicyEnabled when the strong password policy is enabled,
                 // PasswordWarning otherwise.
                 if (UserData.IsPasswordExpired)
                 {
@@ -633,7 +633,7 @@ namespace IpPbx.WebAccess.DataCollector.Core
                     if (UserData.IsPasswordPolicyEnabled)
                     {
                         UserInfo += " The strong password policy is enabled.";
-                        SendResponse("Login", IpPbxWeb.IpPbxResponseCode.PasswordExpired);
+                        SendResponse("Login", IpPbxWeb.IpPbxResponseCode.PasswordExpiredAndPolicyEnabled);
                     }
                     else
                     {

@@ -156,14 +156,20 @@ namespace IisHost
         public object BeforeInvoke(System.ServiceModel.InstanceContext instanceContext, System.ServiceModel.IClientChannel channel, Message message)
         {
             HttpContext previous = HttpContext.Current;
-            object requestContext = System.ServiceModel.OperationContext.Current.RequestContext;
-            object info = requestContext.GetType().GetField("context", Field).GetValue(requestContext);
-            HttpContext.Current = (HttpContext)info.GetType().GetField("ctx", Field).GetValue(info);
+            HttpContext.Current = RequestHttpContext();
             if (_isVoid)
             {
                 WebOperationContext.Current.OutgoingResponse.SuppressEntityBody = true;
             }
             return previous;
+        }
+
+        /// <summary>The HttpContext of the request the current operation context answers.</summary>
+        public static HttpContext RequestHttpContext()
+        {
+            object requestContext = System.ServiceModel.OperationContext.Current.RequestContext;
+            object info = requestContext.GetType().GetField("context", Field).GetValue(requestContext);
+            return (HttpContext)info.GetType().GetField("ctx", Field).GetValue(info);
         }
 
         public void AfterInvoke(object correlationState)
@@ -180,8 +186,12 @@ namespace IisHost
     {
         public bool HandleError(Exception error)
         {
-            WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.BadRequest;
-            WebOperationContext.Current.OutgoingResponse.SuppressEntityBody = true;
+            // Called once with the request's operation context, and once more after Mono failed to
+            // write its fault; the status set first is what the client gets.
+            if (System.ServiceModel.OperationContext.Current != null)
+            {
+                HttpContextInitializer.RequestHttpContext().Response.StatusCode = 400;
+            }
             return true;
         }
 

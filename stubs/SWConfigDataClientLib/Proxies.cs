@@ -418,9 +418,10 @@ namespace SWConfigDataClientLib.Proxies.Files
     {
         /// <summary>
         /// The files of a category whose names match the filter (% matches anything): only_user
-        /// gives the files of the given user, with_user those of every user.
+        /// gives the files of the given user, with_user those of every user. The last flag is not
+        /// interpreted.
         /// </summary>
-        public SCollection<FileListEntry, FileListEntrySortableCollection> GetFileList(string filter, FileScope scope, PreDefinedFileCategory category, int userId, bool withContent)
+        public SCollection<FileListEntry, FileListEntrySortableCollection> GetFileList(string filter, FileScope scope, PreDefinedFileCategory category, int userId, bool flag)
         {
             var pattern = new Regex("^" + Regex.Escape(filter).Replace("%", ".*") + "$", RegexOptions.IgnoreCase);
             return PbxServer.Run(false, pbx => new SCollection<FileListEntry, FileListEntrySortableCollection>(
@@ -518,9 +519,9 @@ namespace SWConfigDataClientLib.Proxies.UserPhoneBook
         /// The PBX phonebook of the local site: users, groups, global entries, their numbers and
         /// the users' states. Unless allEntries is set, only records changed after timeStamp;
         /// records never changed through the server come with full loads only. Nothing is ever
-        /// deleted from it, so deletedEntries is empty.
+        /// deleted from it, so deletedEntries is empty. The first argument is not interpreted.
         /// </summary>
-        public void GetPBXPhonebookElements2(int siteId, bool allEntries, bool withStatus, bool withRichStatus, long timeStamp,
+        public void GetPBXPhonebookElements2(int filter, bool allEntries, bool withStatus, bool withRichStatus, long timeStamp,
             out long[] deletedEntries, out TPBXPhonebookExternalNumberData[] externalNumbers, out TPBXEditablePhonebookEntryData[] phonebookEntries,
             out TPBXPhonebookInternalNumberData[] internalNumbers, out TPBXPhonebookPublicNumberData[] publicNumbers,
             out TPBXPhonebookUserData[] users, out TPBXPhonebookGroupData[] groups, out TPBXPhonebookSiteData[] sites,

@@ -31,10 +31,11 @@ namespace Tests
             {
                 repository = Path.GetDirectoryName(repository.TrimEnd('/'));
             }
+            string built = Path.Combine(repository, "build", "www", "ippbxdc");
             string www = Path.Combine(_root, "www"), app = Path.Combine(www, "ippbxdc");
-            foreach (string file in Directory.GetFiles(Path.Combine(repository, "build", "www", "ippbxdc"), "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
             {
-                string copy = app + file.Substring(Path.Combine(repository, "build", "www", "ippbxdc").Length);
+                string copy = app + file.Substring(built.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
@@ -112,6 +113,11 @@ namespace Tests
             return session.PostAsync(_host.Url + "Login", new StringContent(json, Encoding.UTF8, "application/json")).Result;
         }
 
+        private static string Text(HttpResponseMessage response)
+        {
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
         private static string Hash(string text)
         {
             byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text));
@@ -123,19 +129,20 @@ namespace Tests
         {
             HttpResponseMessage response = _host.Get(new HttpClient(), "GetServerList");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Contains("<Name>IpPbx</Name>", response.Content.ReadAsStringAsync().Result);
+            Assert.Contains("<Name>IpPbx</Name>", Text(response));
         }
 
         [Fact]
         public void LoginChecksNonceVersionAndPasswordBeforeTheLicence()
         {
             HttpClient session = Session();
-            Assert.Equal(IpPbxResponseCode.BadRequest, Code(Login(session, Hash("x"), "9.20")));
-            Assert.Equal(IpPbxResponseCode.UnsupportedAppVersion, Code(Login(session, Hash("x"), "9.19")));
+            Assert.Equal(IpPbxResponseCode.BadRequest, Code(Login(session, Hash("x"), "9.20.0.0")));
+            Assert.Equal(IpPbxResponseCode.UnsupportedAppVersion, Code(Login(session, Hash("x"), "9.19.0.0")));
 
-            string nonce = XElementText(_host.Get(session, "GetNonce"));
-            Assert.Equal(IpPbxResponseCode.e470, Code(Login(session, Hash(nonce + "wrong"), "9.20")));
-            HttpResponseMessage refused = Login(session, Hash(nonce + "Admin#2026"), "9.20");
+            var nonce = new XmlDocument();
+            nonce.LoadXml(Text(_host.Get(session, "GetNonce")));
+            Assert.Equal(IpPbxResponseCode.e470, Code(Login(session, Hash(nonce.InnerText + "wrong"), "9.20.0.0")));
+            HttpResponseMessage refused = Login(session, Hash(nonce.InnerText + "Admin#2026"), "9.20.0.0");
             Assert.Equal(IpPbxResponseCode.e475, Code(refused));
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         }
@@ -155,13 +162,6 @@ namespace Tests
             HttpResponseMessage response = _host.Get(Session(), "GetForwardings");
             Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
             Assert.Equal(IpPbxResponseCode.Unauthorized, Code(response));
-        }
-
-        private static string XElementText(HttpResponseMessage response)
-        {
-            var document = new XmlDocument();
-            document.LoadXml(response.Content.ReadAsStringAsync().Result);
-            return document.DocumentElement.InnerText;
         }
     }
 }

@@ -15,6 +15,8 @@ namespace IisHost
     {
         public const string VirtualPath = "/iwa/ippbxdc";
 
+        private static Host _host;
+
         public static int Main(string[] args)
         {
             if (args.Length != 2)
@@ -36,7 +38,7 @@ namespace IisHost
                 File.Copy(self, copy, true);
             Registrations.AddTo(Path.Combine(appDir, "web.config"));
 
-            var host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), VirtualPath, appDir);
+            _host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), VirtualPath, appDir);
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
@@ -44,11 +46,11 @@ namespace IisHost
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(_ => Serve(host, context));
+                ThreadPool.QueueUserWorkItem(_ => Serve(context));
             }
         }
 
-        private static void Serve(Host host, HttpListenerContext context)
+        private static void Serve(HttpListenerContext context)
         {
             HttpListenerResponse response = context.Response;
             try
@@ -65,7 +67,7 @@ namespace IisHost
                 // Mono's WCF reads an empty body by its content type and ends the process when that
                 // fails; as raw data it is read as the empty message IIS would give.
                 string contentType = body.Length == 0 ? "application/octet-stream" : request.ContentType;
-                Reply reply = host.Process(request.HttpMethod, path.Substring(VirtualPath.Length + 1),
+                Reply reply = _host.Process(request.HttpMethod, path.Substring(VirtualPath.Length + 1),
                     request.Url.Query.TrimStart('?'), request.Headers["Cookie"], contentType, body.ToArray());
 
                 response.StatusCode = reply.Status;

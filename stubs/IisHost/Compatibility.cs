@@ -1,7 +1,7 @@
 // Stand-in for what IIS gives a WCF service in ASP.NET compatibility mode, which Mono's WCF under
 // ASP.NET lacks: HttpContext.Current inside operations, the session, an empty reply for void
-// operations, and the service behaviour dataContractSerializer. Registrations adds these to the
-// served copy of web.config.
+// operations, a 400 reply for a body that does not fit, the service behaviour dataContractSerializer
+// and IIS's default authentication. Registrations adds these to the served copy of web.config.
 using System;
 using System.Configuration;
 using System.Reflection;

@@ -31,6 +31,10 @@ namespace IisHost
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TEMP")))
                 Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
 
+            // Mono's ASP.NET maps configuration sections through its own settings map, which fails on
+            // the applicationSettings section the program reads; IIS reads it as it is.
+            Environment.SetEnvironmentVariable("MONO_ASPNET_INHIBIT_SETTINGSMAP", "1");
+
             // ASP.NET loads this host, its module and its behaviour from the application's bin folder.
             string self = typeof(Program).Assembly.Location;
             string copy = Path.Combine(appDir, "bin", Path.GetFileName(self));

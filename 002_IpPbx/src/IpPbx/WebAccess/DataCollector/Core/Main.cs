@@ -151,11 +151,11 @@ namespace IpPbx.WebAccess.DataCollector.Core
                 // Append OEM depent path server
                 if (ConfigData.OemType.ToLower().Equals("milabex") || ConfigData.OemType.ToLower().Equals("milabex"))
                 {
-                    ConfigData.TracingPath = Path.Combine(ConfigData.TracingPath, @"MilaBex\Traces\");
+                    ConfigData.TracingPath = Path.Combine(ConfigData.TracingPath, "MilaBex", "Traces");
                 }
                 else
                 {
-                    ConfigData.TracingPath = Path.Combine(ConfigData.TracingPath, @"Velvodex\Traces\");
+                    ConfigData.TracingPath = Path.Combine(ConfigData.TracingPath, "Velvodex", "Traces");
                 }
 
                 //Check if our directory exists...
@@ -884,7 +884,10 @@ namespace IpPbx.WebAccess.DataCollector.Core
                                                                            addPersonalPhonebook, checksum, limit);
                 if (PBXPhonebook != null)
                 {
-                    SetSessionPhonebookStates(PhonebookWorker.PhonebookStates);
+                    lock (PhonebookWorker.PhonebookStates)
+                    {
+                        SetSessionPhonebookStates((PBXPhonebookStates)PhonebookWorker.PhonebookStates.Clone());
+                    }
                 }
 
                 return PBXPhonebook;

@@ -26,12 +26,7 @@ namespace Tests
 
         public DataCollectorHost()
         {
-            var repository = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).FullName;
-            while (!File.Exists(Path.Combine(repository, "Backend.sln")))
-            {
-                repository = Path.GetDirectoryName(repository.TrimEnd('/'));
-            }
-            string built = Path.Combine(repository, "build", "www", "ippbxdc");
+            string built = Repository.PathOf("build", "www", "ippbxdc");
             string www = Path.Combine(_root, "www"), app = Path.Combine(www, "ippbxdc");
             foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
             {
@@ -45,7 +40,7 @@ namespace Tests
             config.Load(Path.Combine(app, "datacollector.config"));
             config.SelectSingleNode("/Settings/General/WebPath").InnerText = www;
             config.Save(Path.Combine(app, "datacollector.config"));
-            File.Copy(Path.Combine(repository, "stubs", "SWConfigDataClientLib", "pbx-sample.xml"), Path.Combine(_root, "pbx-data.xml"));
+            File.Copy(Repository.PathOf("stubs", "SWConfigDataClientLib", "pbx-sample.xml"), Path.Combine(_root, "pbx-data.xml"));
 
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -54,7 +49,7 @@ namespace Tests
             Url = "http://127.0.0.1:" + port + "/iwa/ippbxdc/main.svc/";
 
             var start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" {2}",
-                Path.Combine(repository, "stubs", "IisHost", "bin", "Debug", "net48", "IisHost.exe"), app, port));
+                Repository.PathOf("stubs", "IisHost", "bin", "Debug", "net48", "IisHost.exe"), app, port));
             start.UseShellExecute = false;
             start.EnvironmentVariables["PBX_DATA_FILE"] = Path.Combine(_root, "pbx-data.xml");
             _host = Process.Start(start);

@@ -37,15 +37,11 @@ namespace Tests
 
         public DataCollectorFixture()
         {
-            string app = Path.Combine(Root, "ippbxdc"), repository = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(repository, "Backend.sln")))
-            {
-                repository = Path.GetDirectoryName(repository.TrimEnd('/'));
-            }
+            string app = Path.Combine(Root, "ippbxdc");
             Directory.CreateDirectory(Path.Combine(Root, "userpics", "ippbx"));
             Directory.CreateDirectory(Path.Combine(Root, "userpics", "custom"));
             Directory.CreateDirectory(app);
-            File.Copy(Path.Combine(repository, "002_IpPbx", "web.config"), Path.Combine(app, "web.config"));
+            File.Copy(Repository.PathOf("002_IpPbx", "web.config"), Path.Combine(app, "web.config"));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pbx-sample.xml"), DataFile);
             Environment.SetEnvironmentVariable("PBX_DATA_FILE", DataFile);
             // An IIS worker process has a TEMP folder; the service writes its temporary files there.

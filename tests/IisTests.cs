@@ -18,7 +18,7 @@ namespace Tests
         public IisTests()
         {
             Directory.CreateDirectory(_root);
-            File.Copy(FromRepository("stubs", "IisMetabase", "metabase-seed.xml"), Path.Combine(_root, "metabase.xml"));
+            File.Copy(Repository.PathOf("stubs", "IisMetabase", "metabase-seed.xml"), Path.Combine(_root, "metabase.xml"));
             Environment.SetEnvironmentVariable("IIS_METABASE_FILE", Path.Combine(_root, "metabase.xml"));
         }
 
@@ -28,16 +28,6 @@ namespace Tests
             Directory.Delete(_root, true);
         }
 
-        /// <summary>A file of the repository, found above the test assembly's folder.</summary>
-        private static string FromRepository(params string[] parts)
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "Backend.sln")))
-            {
-                dir = dir.Parent;
-            }
-            return Path.Combine(new[] { dir.FullName }.Concat(parts).ToArray());
-        }
 
         private static object Read(string key, string property)
         {
@@ -134,7 +124,7 @@ namespace Tests
             WAConfigWizard.IISManager = new IISManagementServices();
             Directory.CreateDirectory(WAConfigWizard.ConfigData.Directories.DataCollector);
             string webConfig = Path.Combine(WAConfigWizard.ConfigData.Directories.DataCollector, "web.config");
-            File.Copy(FromRepository("002_IpPbx", "web.config"), webConfig);
+            File.Copy(Repository.PathOf("002_IpPbx", "web.config"), webConfig);
             return webConfig;
         }
 

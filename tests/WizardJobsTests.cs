@@ -35,15 +35,6 @@ namespace Tests
             Directory.Delete(_root, true);
         }
 
-        private static string FromRepository(params string[] parts)
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "Backend.sln")))
-            {
-                dir = dir.Parent;
-            }
-            return Path.Combine(new[] { dir.FullName }.Concat(parts).ToArray());
-        }
 
         /// <summary>The row IpPbxServerForm saves for a checked server.</summary>
         private Settings.LoginsRow AddServer(string address, string internalMemNumber)
@@ -142,8 +133,8 @@ namespace Tests
         [Fact]
         public void TraceLevelsOfBothProgramsAreWrittenAndReadBack()
         {
-            File.Copy(FromRepository("002_IpPbx", "web.config"), Path.Combine(_config.Directories.DataCollector, "web.config"));
-            File.Copy(FromRepository("build", "Wizard", "WAConfigWizard.exe.config"), Path.Combine(_config.Directories.ConfigWizard, "WAConfigWizard.exe.config"));
+            File.Copy(Repository.PathOf("002_IpPbx", "web.config"), Path.Combine(_config.Directories.DataCollector, "web.config"));
+            File.Copy(Repository.PathOf("build", "Wizard", "WAConfigWizard.exe.config"), Path.Combine(_config.Directories.ConfigWizard, "WAConfigWizard.exe.config"));
             Assert.True(_config.readDataCollectorTraceSettings() && _config.readConfigWizardTraceSettings());
 
             _config.TraceSettings.DataCollectorFlags.Single(f => f.Name == "DataWorker").Value = 4;

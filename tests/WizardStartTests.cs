@@ -23,7 +23,7 @@ namespace Tests
             _app = Path.Combine(_root, "www", "ippbxdc");
             Directory.CreateDirectory(Path.GetDirectoryName(_exe));
             Directory.CreateDirectory(_app);
-            File.Copy(FromRepository("build", "Wizard", "WAConfigWizard.exe.config"), _exe + ".config");
+            File.Copy(Repository.PathOf("build", "Wizard", "WAConfigWizard.exe.config"), _exe + ".config");
             WAConfigWizard.ErrorOccured = false;
         }
 
@@ -32,15 +32,6 @@ namespace Tests
             Directory.Delete(_root, true);
         }
 
-        private static string FromRepository(params string[] parts)
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "Backend.sln")))
-            {
-                dir = dir.Parent;
-            }
-            return Path.Combine(new[] { dir.FullName }.Concat(parts).ToArray());
-        }
 
         /// <summary>What Main does without arguments, up to the forms.</summary>
         private Config Start()
@@ -57,7 +48,7 @@ namespace Tests
         [Fact]
         public void StartReadsTheLayoutTheExeConfigAndTheDataCollectorSettings()
         {
-            File.Copy(FromRepository("002_IpPbx", "datacollector.config"), Path.Combine(_app, "datacollector.config"));
+            File.Copy(Repository.PathOf("002_IpPbx", "datacollector.config"), Path.Combine(_app, "datacollector.config"));
             var config = Start();
 
             Assert.False(WAConfigWizard.ErrorOccured);
@@ -108,7 +99,7 @@ namespace Tests
         [Fact]
         public void TracingStartReadsTheSwitchesOfBothPrograms()
         {
-            File.Copy(FromRepository("002_IpPbx", "web.config"), Path.Combine(_app, "web.config"));
+            File.Copy(Repository.PathOf("002_IpPbx", "web.config"), Path.Combine(_app, "web.config"));
             var config = WAConfigWizard.ConfigData = new Config(_exe);
 
             Assert.True(config.readDataCollectorTraceSettings());

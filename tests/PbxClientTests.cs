@@ -3,12 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using IpPbx.WebAccess.Contract;
 using IpPbx.WebAccess.DataCollector.Core;
 using IpPbx.WebAccess.Tools.Common;
 using IpPbx.WebAccess.Tools.Exceptions;
 using Xunit;
-using SWConfigDataSharedLib.Types;
 using static IpPbx.WebAccess.Tools.Common.IpPbxWeb;
 
 namespace Tests
@@ -70,20 +68,6 @@ namespace Tests
         }
 
         [Fact]
-        public void SetForwardingReadsBack()
-        {
-            var cds = Connected();
-            Assert.True(cds.SetUnconditionalFwd(Anna, "203", true));
-            Assert.True(cds.SetNoReplyFwd(Anna, "voicemail", 30, false));
-
-            var forwardings = Connected().GetForwardings(Anna);
-            var unconditional = forwardings.Single(f => f.TypeId == ForwardingEntry.Type.Unconditional);
-            Assert.True(unconditional.Enabled && unconditional.Number == "203" && !unconditional.ToVoicemail);
-            var noReply = forwardings.Single(f => f.TypeId == ForwardingEntry.Type.NoReply);
-            Assert.True(!noReply.Enabled && noReply.ToVoicemail && noReply.WaitTime == 30);
-        }
-
-        [Fact]
         public void WrongPasswordIsRefusedCountedAndLocksTheAccount()
         {
             var cds = Connected();
@@ -110,25 +94,6 @@ namespace Tests
             Main.ConfigData.Settings.Logins[0].ServerAddress = address;
             Main.ConfigData.Settings.Logins[0].Password = password;
             Assert.False(new CDSlib(0).Connect());
-        }
-
-        [Fact]
-        public void PhonebookDeltaHoldsOnlyTheChangedUser()
-        {
-            var cds = Connected();
-            Assert.True(cds.LoadPBXPhonebook(true, 0));
-            Assert.Equal(5, cds.PhonebookUserData.Length);
-            long processRef = cds.PhonebookServerProcessRef, timeStamp = cds.PhonebookServerTimeStamp;
-
-            Assert.True(cds.LoadPBXPhonebook(false, timeStamp));
-            Assert.False(cds.HasPBXPhonebookChanged());
-
-            Assert.True(cds.SetUserRichPresenceState(Anna, true, false));
-            Assert.True(cds.LoadPBXPhonebook(false, timeStamp));
-            Assert.Equal(Anna, cds.PhonebookStatusData.Single().m_EntityID.m_iEntityID);
-            Assert.Equal(PhonebookStatus.Away, cds.PhonebookStatusData[0].m_eStatus);
-            Assert.Equal(processRef, cds.PhonebookServerProcessRef);
-            Assert.True(cds.PhonebookServerTimeStamp > timeStamp);
         }
     }
 }

@@ -100,21 +100,17 @@ namespace IisHost
         [ConfigurationProperty("maxItemsInObjectGraph", DefaultValue = 65536)]
         public int MaxItemsInObjectGraph { get { return (int)this["maxItemsInObjectGraph"]; } }
 
-        [ConfigurationProperty("ignoreExtensionDataObject", DefaultValue = false)]
-        public bool IgnoreExtensionDataObject { get { return (bool)this["ignoreExtensionDataObject"]; } }
-
         public override Type BehaviorType { get { return typeof(DataContractSerializerBehavior); } }
 
         protected override object CreateBehavior()
         {
-            return new DataContractSerializerBehavior { MaxItemsInObjectGraph = MaxItemsInObjectGraph, IgnoreExtensionDataObject = IgnoreExtensionDataObject };
+            return new DataContractSerializerBehavior { MaxItemsInObjectGraph = MaxItemsInObjectGraph };
         }
     }
 
     public class DataContractSerializerBehavior : IServiceBehavior
     {
         public int MaxItemsInObjectGraph;
-        public bool IgnoreExtensionDataObject;
 
         public void ApplyDispatchBehavior(ServiceDescription serviceDescription, System.ServiceModel.ServiceHostBase serviceHostBase)
         {
@@ -126,7 +122,6 @@ namespace IisHost
                     if (serializer != null)
                     {
                         serializer.MaxItemsInObjectGraph = MaxItemsInObjectGraph;
-                        serializer.IgnoreExtensionDataObject = IgnoreExtensionDataObject;
                     }
                 }
             }

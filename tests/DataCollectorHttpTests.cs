@@ -9,6 +9,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using System.Xml.Linq;
+using Wizard;
 using Xunit;
 using static IpPbx.WebAccess.Tools.Common.IpPbxWeb;
 
@@ -24,7 +26,12 @@ namespace Tests
         private readonly Process _host;
         public readonly string Url;
 
-        public DataCollectorHost()
+        public DataCollectorHost() : this(false)
+        {
+        }
+
+        /// <param name="soap">The wizard's Finish rewrites the copy's web.config with SOAP enabled.</param>
+        protected DataCollectorHost(bool soap)
         {
             string built = Repository.PathOf("build", "www", "ippbxdc");
             string www = Path.Combine(_root, "www"), app = Path.Combine(www, "ippbxdc");
@@ -41,6 +48,11 @@ namespace Tests
             config.SelectSingleNode("/Settings/General/WebPath").InnerText = www;
             config.Save(Path.Combine(app, "datacollector.config"));
             File.Copy(Repository.PathOf("stubs", "SWConfigDataClientLib", "pbx-sample.xml"), Path.Combine(_root, "pbx-data.xml"));
+            if (soap)
+            {
+                WAConfigWizard.ConfigData = new Config(Path.Combine(_root, "Wizard", "WAConfigWizard.exe")) { EnableSoap = true };
+                WAConfigWizard.WriteWebConfig(WAConfigWizard.WebProtocolConfig.HTTP);
+            }
 
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -91,7 +103,7 @@ namespace Tests
         }
 
         /// <summary>A client that keeps its session cookie across requests.</summary>
-        private static HttpClient Session()
+        internal static HttpClient Session()
         {
             return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
         }
@@ -108,12 +120,12 @@ namespace Tests
             return session.PostAsync(_host.Url + "Login", new StringContent(json, Encoding.UTF8, "application/json")).Result;
         }
 
-        private static string Text(HttpResponseMessage response)
+        internal static string Text(HttpResponseMessage response)
         {
             return response.Content.ReadAsStringAsync().Result;
         }
 
-        private static string Hash(string text)
+        internal static string Hash(string text)
         {
             byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text));
             return string.Concat(hash.Select(b => b.ToString("x2")));
@@ -157,6 +169,52 @@ namespace Tests
             HttpResponseMessage response = _host.Get(Session(), "GetForwardings");
             Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
             Assert.Equal(IpPbxResponseCode.Unauthorized, Code(response));
+        }
+    }
+
+    public class SoapDataCollectorHost : DataCollectorHost
+    {
+        public SoapDataCollectorHost() : base(true)
+        {
+        }
+    }
+
+    public class DataCollectorSoapTests : IClassFixture<SoapDataCollectorHost>
+    {
+        private readonly DataCollectorHost _host;
+
+        public DataCollectorSoapTests(SoapDataCollectorHost host)
+        {
+            _host = host;
+        }
+
+        /// <summary>A SOAP 1.1 call of the basicHttpBinding endpoint at main.svc/soap.</summary>
+        private HttpResponseMessage Soap(HttpClient session, string operation, string body)
+        {
+            var content = new StringContent("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>" + body + "</s:Body></s:Envelope>",
+                Encoding.UTF8, "text/xml");
+            content.Headers.Add("SOAPAction", "\"http://tempuri.org/IDataCollector/" + operation + "\"");
+            return session.PostAsync(_host.Url + "soap", content).Result;
+        }
+
+        private static string Result(HttpResponseMessage response, string element)
+        {
+            return XDocument.Parse(DataCollectorHttpTests.Text(response)).Descendants().Single(e => e.Name.LocalName == element).Value;
+        }
+
+        [Fact]
+        public void WizardWrittenSoapEndpointAnswersBesideTheRestOne()
+        {
+            HttpClient session = DataCollectorHttpTests.Session();
+            Assert.Equal("IpPbx", Result(Soap(session, "GetServerList", "<GetServerList xmlns=\"http://tempuri.org/\"/>"), "Name"));
+
+            string nonce = Result(Soap(session, "GetNonce", "<GetNonce xmlns=\"http://tempuri.org/\"/>"), "GetNonceResult");
+            HttpResponseMessage login = Soap(session, "Login", "<Login xmlns=\"http://tempuri.org/\"><loginData xmlns:a=\"http://schemas.datacontract.org/2004/07/IpPbx.WebAccess.Contract\">" +
+                "<a:AppVersion>9.20.0.0</a:AppVersion><a:HashedPassword>" + DataCollectorHttpTests.Hash(nonce + "Admin#2026") +
+                "</a:HashedPassword><a:ServerId>0</a:ServerId><a:Username>administrator</a:Username></loginData></Login>");
+            Assert.Equal("475", login.Headers.GetValues("X-IpPbxResponseCodeId").Single());
+
+            Assert.Equal(HttpStatusCode.OK, _host.Get(new HttpClient(), "GetServerList").StatusCode);
         }
     }
 }

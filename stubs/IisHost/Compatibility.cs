@@ -1,9 +1,12 @@
 // Stand-in for what IIS gives a WCF service in ASP.NET compatibility mode, which Mono's WCF under
 // ASP.NET lacks: HttpContext.Current inside operations, the session, an empty reply for void
-// operations, a 400 reply for a body that does not fit, the service behaviour dataContractSerializer
-// and IIS's default authentication. Registrations adds these to the served copy of web.config.
+// operations, a 400 reply for a body that does not fit, the service behaviour dataContractSerializer,
+// IIS's default authentication, each request handed to the endpoint whose address it names, and
+// the status and headers an operation sets applied on every endpoint.
+// Registrations adds these to the served copy of web.config.
 using System;
 using System.Configuration;
+using System.Linq;
 using System.Reflection;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Configuration;
@@ -56,11 +59,43 @@ namespace IisHost
 
     public class HttpContextBehaviorElement : BehaviorExtensionElement
     {
-        public override Type BehaviorType { get { return typeof(HttpContextBehavior); } }
+        public override Type BehaviorType { get { return typeof(EndpointsBehavior); } }
 
         protected override object CreateBehavior()
         {
-            return new HttpContextBehavior();
+            return new EndpointsBehavior();
+        }
+    }
+
+    /// <summary>
+    /// Gives every endpoint of the service HttpContextBehavior, and opens the listeners with the
+    /// longest address first. Mono's ASP.NET hosting looks a request's listeners up by its URL,
+    /// then by its URL less the last segment; a listener opened after one at its own address less
+    /// the last segment joins that one's listeners, and the first of them takes every POST.
+    /// </summary>
+    public class EndpointsBehavior : IServiceBehavior
+    {
+        public void Validate(ServiceDescription serviceDescription, System.ServiceModel.ServiceHostBase serviceHostBase)
+        {
+            foreach (ServiceEndpoint endpoint in serviceDescription.Endpoints)
+            {
+                if (endpoint.Behaviors.Find<HttpContextBehavior>() == null)
+                {
+                    endpoint.Behaviors.Add(new HttpContextBehavior());
+                }
+            }
+        }
+
+        public void ApplyDispatchBehavior(ServiceDescription serviceDescription, System.ServiceModel.ServiceHostBase serviceHostBase)
+        {
+            var dispatchers = serviceHostBase.ChannelDispatchers.OrderByDescending(d => d.Listener.Uri.AbsolutePath.Length).ToList();
+            serviceHostBase.ChannelDispatchers.Clear();
+            dispatchers.ForEach(serviceHostBase.ChannelDispatchers.Add);
+        }
+
+        public void AddBindingParameters(ServiceDescription serviceDescription, System.ServiceModel.ServiceHostBase serviceHostBase,
+            System.Collections.ObjectModel.Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
+        {
         }
     }
 
@@ -68,13 +103,19 @@ namespace IisHost
     {
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
         {
+            // Only the REST endpoint answers a void operation with an empty body and a body that
+            // does not fit with 400; the SOAP endpoint answers with its envelopes and faults.
+            bool web = endpoint.Behaviors.Find<WebHttpBehavior>() != null;
             foreach (DispatchOperation operation in endpointDispatcher.DispatchRuntime.Operations)
             {
                 OperationDescription description = endpoint.Contract.Operations.Find(operation.Name);
-                bool isVoid = description != null && description.SyncMethod != null && description.SyncMethod.ReturnType == typeof(void);
-                operation.CallContextInitializers.Add(new HttpContextInitializer(isVoid));
+                bool isVoid = web && description != null && description.SyncMethod != null && description.SyncMethod.ReturnType == typeof(void);
+                operation.CallContextInitializers.Add(new HttpContextInitializer(web, isVoid));
             }
-            endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(new FaultReply());
+            if (web)
+            {
+                endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(new FaultReply());
+            }
         }
 
         public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
@@ -141,10 +182,11 @@ namespace IisHost
     public class HttpContextInitializer : ICallContextInitializer
     {
         private const BindingFlags Field = BindingFlags.Instance | BindingFlags.NonPublic;
-        private readonly bool _isVoid;
+        private readonly bool _web, _isVoid;
 
-        public HttpContextInitializer(bool isVoid)
+        public HttpContextInitializer(bool web, bool isVoid)
         {
+            _web = web;
             _isVoid = isVoid;
         }
 
@@ -170,6 +212,15 @@ namespace IisHost
         public void AfterInvoke(object correlationState)
         {
             HttpContext.Current = (HttpContext)correlationState;
+            if (!_web)
+            {
+                // Mono applies the status and headers an operation sets through WebOperationContext
+                // on webHttp endpoints only; IIS's WCF applies them on every HTTP endpoint.
+                OutgoingWebResponseContext response = WebOperationContext.Current.OutgoingResponse;
+                var property = new HttpResponseMessageProperty { StatusCode = response.StatusCode };
+                property.Headers.Add(response.Headers);
+                System.ServiceModel.OperationContext.Current.OutgoingMessageProperties[HttpResponseMessageProperty.Name] = property;
+            }
         }
     }
 
@@ -198,7 +249,7 @@ namespace IisHost
     /// <summary>Adds the module and the behaviours to a web.config, where missing.</summary>
     public static class Registrations
     {
-        public const string EndpointBehavior = "webHttpBindingBehaviour";
+        public const string ServiceBehavior = "ServiceBehavior";
         public const string ExtensionName = "iisHostHttpContext";
 
         public static void AddTo(string webConfig)
@@ -224,8 +275,8 @@ namespace IisHost
             Child(extensions, "remove", "name", "dataContractSerializer", ref changed);
             Child(extensions, "add", "name", "dataContractSerializer", ref changed).SetAttribute("type", typeof(DataContractSerializerElement).AssemblyQualifiedName);
 
-            XmlElement behaviors = Child(Child(model, "behaviors", null, null, ref changed), "endpointBehaviors", null, null, ref changed);
-            Child(Child(behaviors, "behavior", "name", EndpointBehavior, ref changed), ExtensionName, null, null, ref changed);
+            XmlElement behaviors = Child(Child(model, "behaviors", null, null, ref changed), "serviceBehaviors", null, null, ref changed);
+            Child(Child(behaviors, "behavior", "name", ServiceBehavior, ref changed), ExtensionName, null, null, ref changed);
 
             if (changed)
             {

@@ -71,8 +71,12 @@ namespace IisHost
                 // Mono's WCF reads an empty body by its content type and ends the process when that
                 // fails; as raw data it is read as the empty message IIS would give.
                 string contentType = body.Length == 0 ? "application/octet-stream" : request.ContentType;
+                // As IIS, every request header is handed on (SOAPAction and User-Agent among them).
+                var headers = new List<string[]>();
+                foreach (string name in request.Headers.AllKeys)
+                    headers.Add(new[] { name, request.Headers[name] });
                 Reply reply = _host.Process(request.HttpMethod, path.Substring(VirtualPath.Length + 1),
-                    request.Url.Query.TrimStart('?'), request.Headers["Cookie"], contentType, body.ToArray());
+                    request.Url.Query.TrimStart('?'), headers, contentType, body.ToArray());
 
                 response.StatusCode = reply.Status;
                 response.StatusDescription = reply.StatusText;
@@ -117,9 +121,9 @@ namespace IisHost
             return null;
         }
 
-        public Reply Process(string verb, string page, string query, string cookie, string contentType, byte[] body)
+        public Reply Process(string verb, string page, string query, List<string[]> headers, string contentType, byte[] body)
         {
-            var request = new Request(verb, page, query, cookie, contentType, body);
+            var request = new Request(verb, page, query, headers, contentType, body);
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne();
             return request.Reply;
@@ -128,16 +132,17 @@ namespace IisHost
 
     internal class Request : SimpleWorkerRequest
     {
-        private readonly string _verb, _cookie, _contentType;
+        private readonly string _verb, _contentType;
+        private readonly List<string[]> _headers;
         private readonly byte[] _body;
         public readonly Reply Reply = new Reply();
         public readonly ManualResetEvent Done = new ManualResetEvent(false);
 
-        public Request(string verb, string page, string query, string cookie, string contentType, byte[] body)
+        public Request(string verb, string page, string query, List<string[]> headers, string contentType, byte[] body)
             : base(page, query, TextWriter.Null)
         {
             _verb = verb;
-            _cookie = cookie;
+            _headers = headers;
             _contentType = contentType;
             _body = body;
         }
@@ -148,11 +153,17 @@ namespace IisHost
         {
             switch (index)
             {
-                case HeaderCookie: return _cookie;
                 case HeaderContentType: return _contentType;
                 case HeaderContentLength: return _body.Length.ToString();
-                default: return base.GetKnownRequestHeader(index);
+                default:
+                    string[] header = _headers.Find(h => GetKnownRequestHeaderIndex(h[0]) == index);
+                    return header == null ? null : header[1];
             }
+        }
+
+        public override string[][] GetUnknownRequestHeaders()
+        {
+            return _headers.FindAll(h => GetKnownRequestHeaderIndex(h[0]) < 0).ToArray();
         }
 
         public override byte[] GetPreloadedEntityBody() { return _body; }

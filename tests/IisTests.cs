@@ -34,17 +34,6 @@ namespace Tests
             return new DirectoryEntry("IIS://localhost/W3SVC/" + key).Properties[property].Value;
         }
 
-        /// <summary>The calls WAConfigWizard.ConfigureIIS makes on a fresh metabase.</summary>
-        private string Configure(IISManagementServices iis)
-        {
-            string dataCollector = Path.Combine(_root, "www", "ippbxdc");
-            Directory.CreateDirectory(dataCollector);
-            iis.CreateAppPool("IpPbxAppPool");
-            iis.CreateVirtualDirectory(Site, "iwa", Path.Combine(_root, "www"));
-            iis.CreateApplicationFromSubDirectory(Site, "iwa", dataCollector, "IpPbxAppPool");
-            return dataCollector;
-        }
-
         [Fact]
         public void SitesAndBindingsComeFromTheMetabase()
         {
@@ -74,30 +63,12 @@ namespace Tests
         }
 
         [Fact]
-        public void ConfiguringAFreshMetabaseCreatesPoolDirectoryAndApplication()
-        {
-            var iis = new IISManagementServices();
-            string dataCollector = Configure(iis);
-
-            var again = new IISManagementServices();
-            Assert.Equal("IpPbxAppPool", again.GetApplicationPool("ippbxapppool").Name);
-            Assert.Equal("v4.0", Read("AppPools/IpPbxAppPool", "ManagedRuntimeVersion"));
-            var main = again.FindVirtualDirectory(Site, "iwa");
-            Assert.Equal(Path.Combine(_root, "www"), main.Path);
-            Assert.Equal("DefaultAppPool", main.ApplicationPool);
-            var app = again.FindVirtualDirectory(Site, "ippbxdc");
-            Assert.Equal(dataCollector, app.Path);
-            Assert.Equal("IpPbxAppPool", app.ApplicationPool);
-            Assert.Equal("iwa", app.ParentDirectory.Name);
-            Assert.Equal(Site, app.WebsiteName);
-            Assert.Equal("/LM/W3SVC/1/ROOT/iwa/ippbxdc", Read("1/ROOT/iwa/ippbxdc", "AppRoot"));
-        }
-
-        [Fact]
         public void AnAlreadyConfiguredMetabaseIsReusedNotDuplicated()
         {
+            SetUpWizard(false);
+            Assert.True(WAConfigWizard.ConfigureIIS());
             var iis = new IISManagementServices();
-            string dataCollector = Configure(iis);
+            string dataCollector = WAConfigWizard.ConfigData.Directories.DataCollector;
 
             Assert.Equal("IpPbxAppPool", iis.CreateAppPool("IPPBXAPPPOOL").Name);
             Assert.Equal(2, iis.GetApplicationPools().Count);
@@ -138,9 +109,18 @@ namespace Tests
         {
             string webConfig = SetUpWizard(false);
             Assert.True(WAConfigWizard.ConfigureIIS());
-            var app = new IISManagementServices().FindVirtualDirectory(Site, "ippbxdc");
+            var iis = new IISManagementServices();
+            Assert.Equal("IpPbxAppPool", iis.GetApplicationPool("ippbxapppool").Name);
+            Assert.Equal("v4.0", Read("AppPools/IpPbxAppPool", "ManagedRuntimeVersion"));
+            var main = iis.FindVirtualDirectory(Site, "iwa");
+            Assert.Equal(Path.Combine(_root, "www"), main.Path);
+            Assert.Equal("DefaultAppPool", main.ApplicationPool);
+            var app = iis.FindVirtualDirectory(Site, "ippbxdc");
             Assert.Equal(WAConfigWizard.ConfigData.Directories.DataCollector, app.Path);
             Assert.Equal("IpPbxAppPool", app.ApplicationPool);
+            Assert.Equal("iwa", app.ParentDirectory.Name);
+            Assert.Equal(Site, app.WebsiteName);
+            Assert.Equal("/LM/W3SVC/1/ROOT/iwa/ippbxdc", Read("1/ROOT/iwa/ippbxdc", "AppRoot"));
             Assert.Equal(new[] { "webHttpBindingEndpoint" }, Endpoints(webConfig));
 
             string metabase = File.ReadAllText(Environment.GetEnvironmentVariable("IIS_METABASE_FILE"));

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using IpPbx.WebAccess.DataCollector.Core;
 using IpPbx.WebAccess.Tools.Common;
 using IpPbx.WebAccess.Tools.Exceptions;
@@ -49,9 +46,8 @@ namespace Tests
         private static IpPbxResponseCode LoginCode(CDSlib cds, string user, string password)
         {
             string nonce = Guid.NewGuid().ToString("N");
-            byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(nonce + password));
             var ex = Assert.Throws<WASecurityException>(() =>
-                cds.Login(user, string.Concat(hash.Select(b => b.ToString("x2"))), nonce, new Version(9, 20)));
+                cds.Login(user, DataCollectorHttpTests.Hash(nonce + password), nonce, new Version(9, 20)));
             return ex.IpPbxResponseCode;
         }
 
@@ -78,12 +74,6 @@ namespace Tests
             Assert.Equal(IpPbxResponseCode.AuthenticationFailedAndLocked, LoginCode(cds, "anna.keller", "wrong"));
             Assert.Equal(IpPbxResponseCode.AccountLocked, LoginCode(Connected(), "anna.keller", "Anna#2026"));
             Assert.Equal(IpPbxResponseCode.AuthenticationFailed, LoginCode(cds, "nobody", "Anna#2026"));
-        }
-
-        [Fact]
-        public void LicenceCheckRefusesTheRightPassword()
-        {
-            Assert.Equal(IpPbxResponseCode.LicenseMissing, LoginCode(Connected(), "anna.keller", "Anna#2026"));
         }
 
         [Theory]

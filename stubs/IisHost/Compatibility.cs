@@ -57,7 +57,7 @@ namespace IisHost
         }
     }
 
-    public class HttpContextBehaviorElement : BehaviorExtensionElement
+    public class EndpointsBehaviorElement : BehaviorExtensionElement
     {
         public override Type BehaviorType { get { return typeof(EndpointsBehavior); } }
 
@@ -271,7 +271,7 @@ namespace IisHost
 
             XmlElement model = Child(root, "system.serviceModel", null, null, ref changed);
             XmlElement extensions = Child(Child(model, "extensions", null, null, ref changed), "behaviorExtensions", null, null, ref changed);
-            Child(extensions, "add", "name", ExtensionName, ref changed).SetAttribute("type", typeof(HttpContextBehaviorElement).AssemblyQualifiedName);
+            Child(extensions, "add", "name", ExtensionName, ref changed).SetAttribute("type", typeof(EndpointsBehaviorElement).AssemblyQualifiedName);
             Child(extensions, "remove", "name", "dataContractSerializer", ref changed);
             Child(extensions, "add", "name", "dataContractSerializer", ref changed).SetAttribute("type", typeof(DataContractSerializerElement).AssemblyQualifiedName);
 

@@ -238,9 +238,8 @@ namespace IpPbx.WebAccess.Contract
 
             // add number to list
             this.Numbers.Add(numberRefId, new PBXNumberEntry(numberRefId, numberId, number, false));
-            // Both paths return false, so the result cannot tell a new number from a duplicate;
-            // check Numbers instead.
-            return false;
+            // A newly added number returns true; a duplicate returns false.
+            return true;
         }
 
 

@@ -54,9 +54,9 @@ namespace IpPbx.WebAccess.Contract
 		/// HasMobileId is computed from MobileIds, and its empty setter only lets the serializer
 		/// accept the member. A value read back on deserialization is dropped, and MobileIds, which
 		/// is not a data member, is never restored, so reading this property on a deserialized
-		/// object throws on a null list.
+		/// object gives false.
 		/// </summary>
-		[DataMember] public bool HasMobileId { get { return MobileIds.Count() > 0; } set { } }
+		[DataMember] public bool HasMobileId { get { return MobileIds != null && MobileIds.Count() > 0; } set { } }
 		[DataMember] public int MaxRedialListLength { get; set; }
 		[DataMember] public int MaxCallerListLength { get; set; }
 

@@ -218,8 +218,6 @@ namespace DataCollector
 
             try
             {
-                userPictureStore.ClearIpPbxPictures();
-
                 FileListEntrySortableCollection fileList = this.cdsLib.GetUserPictureList(0, false);
                 log.TraceInfo("LoadPicturesFromDatabase", "Pictures found: {0}", fileList.Count);
                 
@@ -227,6 +225,8 @@ namespace DataCollector
                 // reload.
                 lock (userPictureStore)
                 {   
+                    userPictureStore.ClearIpPbxPictures();
+
                     foreach (FileListEntry file in fileList)
                     {
                         string cachedFileName = string.Empty;
@@ -310,6 +310,10 @@ namespace DataCollector
 
                 if (fileInfo.Length == 0)
                 {
+                     lock (userPictureStore)
+                     {
+                         userPictureStore.ClearCustomPictures();
+                     }
                      log.TraceInfo("LoadPicturesFromFS", "No custom user pictures found");
                      return;
                 }

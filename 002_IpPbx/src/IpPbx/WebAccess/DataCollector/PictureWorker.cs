@@ -293,9 +293,6 @@ namespace IpPbx.WebAccess.DataCollector
 
             try
             {
-                // Clear the current IpPbx Pictures
-                _userPictureStore.ClearIpPbxPictures();
-
                 // Load all pictures
                 FileListEntrySortableCollection pictures =
                     _cdsLib.GetUserPictureList(0, false);
@@ -307,6 +304,9 @@ namespace IpPbx.WebAccess.DataCollector
                 // same lock see a complete set.
                 lock (_userPictureStore)
                 {
+                    // Clear the current IpPbx Pictures
+                    _userPictureStore.ClearIpPbxPictures();
+
                     foreach (FileListEntry pic in pictures)
                     {
                         string originalFileName = String.Empty;

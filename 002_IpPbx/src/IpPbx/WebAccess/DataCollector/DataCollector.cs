@@ -724,7 +724,10 @@ namespace IpPbx.WebAccess.DataCollector
                 includePersonalPhonebook = true;
             }
 
-            SetSessionPhonebookStates(DataCollector.PhonebookWorker.PhonebookStates);
+            lock (DataCollector.PhonebookWorker.PhonebookStates)
+            {
+                SetSessionPhonebookStates((PBXPhonebookStates)DataCollector.PhonebookWorker.PhonebookStates.Clone());
+            }
 
             PBXPhonebook pbxPhonebook;
             if (includePersonalPhonebook)
@@ -1200,7 +1203,10 @@ namespace IpPbx.WebAccess.DataCollector
 
             try
             {
-                fEntry = new ForwardingEntry(forwardingType, number, int.Parse(waitTime), boolToVoicemail, boolIsEnabled);
+                int iWaitTime;
+                int.TryParse(waitTime, out iWaitTime);
+
+                fEntry = new ForwardingEntry(forwardingType, number, iWaitTime, boolToVoicemail, boolIsEnabled);
 
                 if (DataCollector.MatchingDataWorker.SetForwarding(ud.UserId, fEntry))
                 {

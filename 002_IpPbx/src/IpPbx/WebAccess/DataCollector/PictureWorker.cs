@@ -408,10 +408,15 @@ namespace IpPbx.WebAccess.DataCollector
                 DirectoryInfo customPicDirectory = new DirectoryInfo(_customPicturePath);
                 FileInfo[] picturesInfo = customPicDirectory.GetFiles("*.png");
 
-                // With no *.png files this returns before the clear, so custom pictures from the
-                // last run stay in the store.
+                // With no *.png files the custom pictures from the last run are cleared from the
+                // store before returning.
                 if (picturesInfo.Length == 0)
                 {
+                    lock (_userPictureStore)
+                    {
+                        _userPictureStore.ClearCustomPictures();
+                    }
+
                     _log.TraceInfo("LoadPicturesFromFS", "No custom user pictures found");
 
                     // No Pictures

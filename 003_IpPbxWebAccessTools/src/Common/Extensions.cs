@@ -66,7 +66,7 @@ namespace IpPbx.WebAccess.Tools.Common
          // its own site.
          var parent = directoryEntry.Parent;
 
-         do
+         while (parent != null)
          {
             // Walks up until an IIsWebServer ancestor is found; if the chain ends without one,
             // null is returned.
@@ -77,7 +77,6 @@ namespace IpPbx.WebAccess.Tools.Common
             }
             parent = parent.Parent;
          }
-         while (parent != null && parent != null);
 
          return webSiteEntry;
       }

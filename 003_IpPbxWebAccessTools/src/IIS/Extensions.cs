@@ -59,7 +59,7 @@ namespace IpPbx.WebAccess.Tools.IIS
             // is a web server.
             DirectoryEntry parentEntry = directoryEntry.Parent;
 
-            do
+            while (parentEntry != null)
             {
                 if (parentEntry.SchemaClassName.Equals(webServer, StringComparison.OrdinalIgnoreCase))
                 {
@@ -69,7 +69,7 @@ namespace IpPbx.WebAccess.Tools.IIS
 
                 parentEntry = parentEntry.Parent;
 
-            } while (parentEntry != null && parentEntry != null);
+            }
 
 
             return webSite;

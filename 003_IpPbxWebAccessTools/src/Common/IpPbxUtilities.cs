@@ -462,7 +462,7 @@ namespace IpPbx.WebAccess.Tools.Common
                     {
                         sourceImage.Save(outputStream, imageFormat);
                     }
-                    return outputStream;
+                    return new MemoryStream(outputStream.ToArray());
                 }
 
             }

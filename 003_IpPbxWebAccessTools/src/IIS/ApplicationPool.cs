@@ -65,9 +65,8 @@ namespace IpPbx.WebAccess.Tools.IIS
         public override int GetHashCode()
         {
             int hash = 11;
-            // The hash uses the name case sensitively while Equals ignores case, so pools equal by
-            // name can have different hashes, and a null Name throws here.
-            return hash * this.Name.GetHashCode();
+            // The hash uses the name ignoring case, as Equals does, and a null Name throws here.
+            return hash * StringComparer.OrdinalIgnoreCase.GetHashCode(this.Name);
         }
     }
 }

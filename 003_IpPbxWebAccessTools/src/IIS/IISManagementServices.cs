@@ -51,10 +51,9 @@ namespace IpPbx.WebAccess.Tools.IIS
                 entry = new DirectoryEntry(metabasePath);
                 var version = (int)entry.Properties["MajorIISVersionNumber"].Value;
 
-                // The major version number maps straight onto the enum values 5, 6 and 7; a higher
-                // version such as 8 gives an enum value with no name, which is neither IIS7 nor
-                // Unknown.
-                result = (WebServerType)version;
+                // The major version number maps straight onto the enum values 5 and 6; version 7
+                // and any higher version such as 8 map to IIS7.
+                result = version >= 7 ? WebServerType.IIS7 : (WebServerType)version;
             }
             catch (Exception)
             {
@@ -302,8 +301,8 @@ namespace IpPbx.WebAccess.Tools.IIS
                     entry.Properties["ServerComment"].Value != null &&
                     string.Equals(entry.Properties["ServerComment"].Value.ToString(), webSiteName, StringComparison.OrdinalIgnoreCase))
                 {
-                    // Site ids must fit in 0 to 65535, otherwise Convert.ToUInt16 throws.
-                    result = Convert.ToUInt16(entry.Name);
+                    // Site ids are numeric and may exceed 65535, as generated ids often do.
+                    result = Convert.ToInt32(entry.Name);
                     break;
                 }
             }
@@ -604,8 +603,13 @@ namespace IpPbx.WebAccess.Tools.IIS
             // directory just created.
             DirectoryEntry subDirectoryEntry = this.FindSubVirtualDirectoryEntry(webSiteName, parentDirectoryName, subDirectory.Name, false);
             this.SetVirtualDirectoryAsApplication(subDirectoryEntry, appPoolName);
+            // The model is read again so that it carries the assigned application pool.
+            if (subDirectoryEntry != null)
+            {
+                subDirectory = this.CreateVirtualDirectoryFromEntry(subDirectoryEntry);
+            }
 
-            // Any server type other than IIS7, including Unknown or a newer version, goes on to
+            // Any server type other than IIS7, including Unknown, goes on to
             // rewrite the script maps.
             if (this.WebServerType != WebServerType.IIS7)
             {
@@ -817,10 +821,13 @@ namespace IpPbx.WebAccess.Tools.IIS
             DirectoryEntry rootEntry = this.GetDirectoryEntryOfTheWebSite(webSiteName);
             using (DirectoryEntry vDir = this.FindVirtualDirectoryEntry(rootEntry, directoryName, true))
             {
-                // Removal goes through ROOT's own Children, so a directory nested deeper than ROOT
-                // is not its child there; a missing name passes null.
-                rootEntry.Children.Remove(vDir);
-                rootEntry.CommitChanges();
+                // Removal goes through the found directory's own parent; a missing name removes nothing.
+                if (vDir != null)
+                {
+                    DirectoryEntry parentEntry = vDir.Parent;
+                    parentEntry.Children.Remove(vDir);
+                    parentEntry.CommitChanges();
+                }
             }
         }
 

@@ -40,9 +40,8 @@ namespace IpPbx.WebAccess.Tools
                 dEntry = new DirectoryEntry(schemaQuery);
 
                 int versionNum = (int)dEntry.Properties["MajorIISVersionNumber"].Value;
-                // The cast does not check the range, so a version such as 8 becomes an undefined
-                // enum value. It then compares unequal to IIS7 and is handled as an older server.
-                serverType = (WebServerType)versionNum;
+                // Versions above 7 share the IIS 7 configuration model, so they are mapped to IIS7.
+                serverType = versionNum > 7 ? WebServerType.IIS7 : (WebServerType)versionNum;
             }
             catch
             {
@@ -339,10 +338,9 @@ namespace IpPbx.WebAccess.Tools
                     && child.Properties["ServerComment"].Value != null
                     && String.Equals(child.Properties["ServerComment"].Value.ToString(), webSiteName, StringComparison.OrdinalIgnoreCase))
                 {
-                    // Metabase site keys are numeric, for example "3". Convert.ToUInt16 throws on
-                    // a non-numeric or out-of-range name such as "70000", and that exception is
-                    // not caught here.
-                    iWebSiteId = Convert.ToUInt16(child.Name);
+                    // Metabase site keys are numeric, for example "3". Convert.ToInt32 throws on
+                    // a non-numeric name, and that exception is not caught here.
+                    iWebSiteId = Convert.ToInt32(child.Name);
                     break;
                 }
             }
@@ -661,6 +659,12 @@ namespace IpPbx.WebAccess.Tools
             //Make the sub directory as application
             SetVirtualDirectoryAsApplication(newVirtualDirectoryEntry, appPoolName);
 
+            //Rebuild the model so it carries the assigned application pool
+            if (newVirtualDirectoryEntry != null)
+            {
+                virtualDirectory = CreateVirtualDirectoryFromEntry(newVirtualDirectoryEntry);
+            }
+
             //Specific only to IIS 5.0/6.0. IIS 7.0 has .net version already taken care off by Default AppPool settings
             if(WebServerType != WebServerType.IIS7){
                 RegisterAspNetVersion(virtualDirectory);
@@ -850,12 +854,16 @@ namespace IpPbx.WebAccess.Tools
         {
             DirectoryEntry webSiteEntry = GetDirectoryEntryOfTheWebSite(webSiteName);
 
-            // Search starts at the site's ROOT, but removal is from ROOT's direct children. A
-            // nested match is not a child of ROOT, and a missing one (null) makes Remove fail.
+            // Search starts at the site's ROOT, and the match is removed from its own parent, so
+            // nested entries are handled. A missing one (null) leaves nothing to remove.
             using (DirectoryEntry virtualDirectoryEntry = FindVirtualDirectoryEntry(webSiteEntry, directoryName, true))
             {
-                webSiteEntry.Children.Remove(virtualDirectoryEntry);
-                webSiteEntry.CommitChanges();
+                if (virtualDirectoryEntry != null)
+                {
+                    DirectoryEntry parentEntry = virtualDirectoryEntry.Parent;
+                    parentEntry.Children.Remove(virtualDirectoryEntry);
+                    parentEntry.CommitChanges();
+                }
             }
         }
 

@@ -92,6 +92,7 @@ namespace Wizard
     private static Dictionary<String, Form> _wizardForms { get; set; }
     private static String _currentForm = String.Empty;
     private static Point _currentWindowPosition = new Point();
+    private static bool _webConfigWriteFailed = false;
 
 
     #endregion
@@ -422,14 +423,14 @@ namespace Wizard
 
     /// <summary>
     /// Rebuilds the service and behavior sections of the data collector's web.config so they match
-    /// the site's bindings. Errors are only logged. Callers cannot tell whether the file was saved,
-    /// and ConfigureIIS still returns true.
+    /// the site's bindings. Errors are only logged here; ConfigureIIS then returns false.
     /// </summary>
     public static void WriteWebConfig(WAConfigWizard.WebProtocolConfig bindingProtocol)
     {
       XmlDocument xd_File = new XmlDocument();
       xd_File.XmlResolver = null;
       String s_WCFConfigFile = Path.Combine(ConfigData.Directories.DataCollector, "web.config");
+      _webConfigWriteFailed = false;
 
       try
       {
@@ -517,6 +518,7 @@ namespace Wizard
       {
         _log.TraceException(ex);
         _log.TraceError("writeWebConfig", "WCF Web Config could not be saved! An exception occurred!");
+        _webConfigWriteFailed = true;
       }
       finally
       {
@@ -785,6 +787,10 @@ namespace Wizard
 
         var bindingProtocol = GetProtocolConfig(bindingsInformation);
         WriteWebConfig(bindingProtocol);
+        if (_webConfigWriteFailed)
+        {
+          return false;
+        }
       }
       catch (Exception ex)
       {

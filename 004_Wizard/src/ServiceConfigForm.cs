@@ -98,7 +98,7 @@ namespace Wizard
 
         /// <summary>
         /// Removes the grid row and the login at the same index. This relies on both lists staying
-        /// in the same order. Delete only marks the DataRow, and the grid row is gone immediately.
+        /// in the same order. Both the DataRow and the grid row are gone immediately.
         /// When the last row goes, Edit, Next and Remove are disabled.
         /// </summary>
         private void cmdRemove_Click(object sender, EventArgs e)
@@ -107,7 +107,7 @@ namespace Wizard
             
             this.dgvServer.Rows.RemoveAt(selRowIdx);
             
-            WAConfigWizard.ConfigData.DCSettings.Logins.Rows[selRowIdx].Delete();
+            WAConfigWizard.ConfigData.DCSettings.Logins.Rows.RemoveAt(selRowIdx);
             
             if (this.dgvServer.Rows.Count == 0) {
                 this.cmdEdit.Enabled   = false;

@@ -104,9 +104,14 @@ namespace Tests
             return XDocument.Load(webConfig).Descendants("service").Single().Elements("endpoint").Select(e => (string)e.Attribute("name")).ToArray();
         }
 
-        [Fact]
-        public void WizardConfiguresIisOnAFreshAndOnAConfiguredMetabase()
+        [Theory]
+        [InlineData(7)]
+        [InlineData(10)]
+        public void WizardConfiguresIisOnAFreshAndOnAConfiguredMetabase(int iisVersion)
         {
+            var info = new DirectoryEntry("IIS://localhost/W3SVC/INFO");
+            info.Properties["MajorIISVersionNumber"].Value = iisVersion;
+            info.CommitChanges();
             string webConfig = SetUpWizard(false);
             Assert.True(WAConfigWizard.ConfigureIIS());
             var iis = new IISManagementServices();
@@ -126,6 +131,9 @@ namespace Tests
             string metabase = File.ReadAllText(Environment.GetEnvironmentVariable("IIS_METABASE_FILE"));
             Assert.True(WAConfigWizard.ConfigureIIS());
             Assert.Equal(metabase, File.ReadAllText(Environment.GetEnvironmentVariable("IIS_METABASE_FILE")));
+
+            File.Delete(webConfig);
+            Assert.False(WAConfigWizard.ConfigureIIS());
         }
 
         [Theory]

@@ -217,7 +217,7 @@ namespace IpPbx.WebAccess.DataCollector
 					foreach (var entry in PhonebookWorker.Phonebook.Data.Values)
 					{
 						// Limit result set size
-						if ((addUsers && entry.Type == 1) || (addGroups && entry.Type == 2) || (addGlobalPhonebook && entry.Type == 0))
+						if ((addUsers && entry.Type == (Int32) PBXPhonebookEntry.ListType.User) || (addGroups && entry.Type == (Int32) PBXPhonebookEntry.ListType.Group) || (addGlobalPhonebook && entry.Type == (Int32) PBXPhonebookEntry.ListType.Phonebook))
 						{
 							nativePhonebook.Data.Add(entry.RefId, entry.Clone());
 							phonebookEntryCount++;
@@ -268,7 +268,7 @@ namespace IpPbx.WebAccess.DataCollector
 						phonebookEntry.RefId = -1;
 						phonebookEntry.PhonebookNumber = cdsPersonalPhonebookEntry.SearchNumber;
 						phonebookEntry.EntityID = cdsPersonalPhonebookEntry.EntryID;
-						phonebookEntry.Type = 3;
+						phonebookEntry.Type = (Int32) PBXPhonebookEntry.ListType.LocalPhonebook;
 						phonebookEntry.Timestamp = 0;
 
 						// A fake object reference is necessary for Personal Phonebook Entries
@@ -278,7 +278,7 @@ namespace IpPbx.WebAccess.DataCollector
 						nativePhonebook.Data.Add(phonebookEntry.RefId, phonebookEntry);
 
 						// Update checksum with personal phonebook's
-						nativePhonebook.Checksum += ((object)phonebookEntry).GetHashCode();
+						nativePhonebook.Checksum += phonebookEntry.GetHashCode();
 
 						phonebookEntryCount++;
 

@@ -986,7 +986,7 @@ namespace IpPbx.WebAccess.DataCollector
               {
 							  // The owner lookup depends on entries added above in this same
 							  // update, so the number loops must stay after the entry loops.
-							  refId = Phonebook.GetRefIdByEntityIdAndSiteId(dataEntry.m_EntityID.m_iEntityID, (int) dataEntry.m_EntityID.m_iSiteID, GetConvertedEntityType(dataEntry.m_EntityID.m_eQualifiedEntityType));
+							  refId = Phonebook.GetRefIdByEntityIdAndSiteId(dataEntry.m_EntityID.m_iEntityID, dataEntry.m_EntityID.m_iSiteID, GetConvertedEntityType(dataEntry.m_EntityID.m_eQualifiedEntityType));
 							  if(refId > -1)
 							  {
                   if(dataEntry.m_bHide)
@@ -995,7 +995,7 @@ namespace IpPbx.WebAccess.DataCollector
                   }
                   else
                   {
-								    Phonebook.Data[refId].AddInternalNumber((Int64) dataEntry.m_lRefID, dataEntry.m_iInternalNumberId, dataEntry.m_strNumber);
+								    Phonebook.Data[refId].AddInternalNumber(dataEntry.m_lRefID, dataEntry.m_iInternalNumberId, dataEntry.m_strNumber);
 								    _log.TraceInfo("UpdatePBXPhonebook", "Internal Number added -> " + dataEntry.m_strNumber + " -> R " + dataEntry.m_lRefID + " / E " + dataEntry.m_EntityID.m_iEntityID + " / S " + dataEntry.m_EntityID.m_iSiteID);
                   }
 							  }
@@ -1017,7 +1017,7 @@ namespace IpPbx.WebAccess.DataCollector
               // not-found case is handled first.
               if(!Phonebook.GetKeysByPublicNumberRefId(dataEntry.m_lRefID, out phonebookEntryRefId, out internalNumberRefId))
               {
-							  refId = Phonebook.GetRefIdByEntityIdAndSiteId(dataEntry.m_EntityID.m_iEntityID, (int) dataEntry.m_EntityID.m_iSiteID, GetConvertedEntityType(dataEntry.m_EntityID.m_eQualifiedEntityType));
+							  refId = Phonebook.GetRefIdByEntityIdAndSiteId(dataEntry.m_EntityID.m_iEntityID, dataEntry.m_EntityID.m_iSiteID, GetConvertedEntityType(dataEntry.m_EntityID.m_eQualifiedEntityType));
 							  if(refId > -1)
 							  {
                   if(dataEntry.m_bHide)
@@ -1026,7 +1026,7 @@ namespace IpPbx.WebAccess.DataCollector
                   }
                   else
                   {
-								    Phonebook.Data[refId].AddPublicNumber((Int64) dataEntry.m_lRefID, dataEntry.m_iInternalNumberId, dataEntry.m_strNumber);
+								    Phonebook.Data[refId].AddPublicNumber(dataEntry.m_lRefID, dataEntry.m_iInternalNumberId, dataEntry.m_strNumber);
 								    _log.TraceInfo("UpdatePBXPhonebook", "Public Number added ({0} / Ref {1} / Site {2})", dataEntry.m_strNumber, dataEntry.m_lRefID, dataEntry.m_EntityID.m_iSiteID);
                   }
 							  }
@@ -1100,7 +1100,7 @@ namespace IpPbx.WebAccess.DataCollector
               }
               else
               {
-							  refId = Phonebook.GetRefIdByEntityIdAndSiteId(dataEntry.m_EntityID.m_iEntityID, (int) dataEntry.m_EntityID.m_iSiteID, GetConvertedEntityType(dataEntry.m_EntityID.m_eQualifiedEntityType));
+							  refId = Phonebook.GetRefIdByEntityIdAndSiteId(dataEntry.m_EntityID.m_iEntityID, dataEntry.m_EntityID.m_iSiteID, GetConvertedEntityType(dataEntry.m_EntityID.m_eQualifiedEntityType));
 							  if(refId > -1)
 							  {
                   if(!dataEntry.m_bHide)
@@ -1109,10 +1109,10 @@ namespace IpPbx.WebAccess.DataCollector
                     // ExternalInternal.
                     if(!dataEntry.m_strNumber.StartsWith("+") && !dataEntry.m_strNumber.Contains("@"))
                     {
-								      Phonebook.Data[refId].AddExternalNumber((Int64) dataEntry.m_lRefID, dataEntry.m_EntityID.m_iEntityID, dataEntry.m_strNumber, PBXPhonebook.NumberType.ExternalInternal);
+								      Phonebook.Data[refId].AddExternalNumber(dataEntry.m_lRefID, dataEntry.m_EntityID.m_iEntityID, dataEntry.m_strNumber, PBXPhonebook.NumberType.ExternalInternal);
 								      _log.TraceInfo("UpdatePBXPhonebook", "ExternalInternal Number added '{0}' (R{1} / E{2} / S{3})", dataEntry.m_strNumber, dataEntry.m_lRefID, dataEntry.m_EntityID.m_iEntityID, dataEntry.m_EntityID.m_iSiteID);
                     }
-                    else if(!Phonebook.Data[refId].AddExternalNumber((Int64) dataEntry.m_lRefID, dataEntry.m_EntityID.m_iEntityID, dataEntry.m_strNumber, PBXPhonebook.NumberType.ExternalPublic))
+                    else if(!Phonebook.Data[refId].AddExternalNumber(dataEntry.m_lRefID, dataEntry.m_EntityID.m_iEntityID, dataEntry.m_strNumber, PBXPhonebook.NumberType.ExternalPublic))
                     {
                       Phonebook.Data[refId].AddUnassignedExternalPublicNumber(dataEntry.m_lRefID, dataEntry.m_strNumber);
 								      _log.TraceInfo("UpdatePBXPhonebook", "UnassignedExternalPublicNumber Number added '{0}' (R{1} / E{2} / S{3})", dataEntry.m_strNumber, dataEntry.m_lRefID, dataEntry.m_EntityID.m_iEntityID, dataEntry.m_EntityID.m_iSiteID);

@@ -486,7 +486,6 @@ namespace Wizard
 
         public Directories(string appPath, bool isDebugMode)
         {
-            int slashPos = 0;
             this.ConfigWizard = appPath;
 
             // appPath must lie at least two folders deep. Otherwise Root is null and Path.Combine

@@ -224,10 +224,10 @@ namespace IpPbx.WebAccess.DataCollector.Core
             catch (Exception ex)
             {
                 _log.TraceException(ex);
-                _ipPbxEventLog.LogError("An exception occurred for IpPbx Server '{0}'.", _serverData != null ? _serverData.ServerAddress : null);
+                _ipPbxEventLog.LogError("An exception occurred for IpPbx Server '{0}'.", _serverData?.ServerAddress);
             }
 
-            _log.TraceError("Connect", "CDS Connection failed for IpPbx Server '{0}'", _serverData != null ? _serverData.ServerAddress : null);
+            _log.TraceError("Connect", "CDS Connection failed for IpPbx Server '{0}'", _serverData?.ServerAddress);
             return false;
         }
 
@@ -240,7 +240,7 @@ namespace IpPbx.WebAccess.DataCollector.Core
             if (Connect())
                 return true;
 
-            _log.TraceError(methodName, "No CDS connection to {0}. Connection lost?", _serverData != null ? _serverData.ServerAddress : null);
+            _log.TraceError(methodName, "No CDS connection to {0}. Connection lost?", _serverData?.ServerAddress);
             return false;
         }
 

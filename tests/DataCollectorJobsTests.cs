@@ -269,6 +269,10 @@ namespace Tests
             PBXPhonebook changed = Call(main => main.GetPhonebook(true, true, true, true, full.Checksum, 0));
             Assert.NotEqual(full.Checksum, changed.Checksum);
             Assert.Equal("+41445550104", changed.Data[73].PhonebookNumber);
+
+            Assert.Equal(IpPbxResponseCode.OK, Call(main => main.Logout()));
+            LogIn("anna.keller");
+            Assert.Equal(changed.Checksum, Call(main => main.GetPhonebook(true, true, true, true, changed.Checksum, 0)).Checksum);
         }
 
         [Fact]

@@ -321,12 +321,11 @@ namespace Wizard
 
                 #region verify MemNumber
 
+                // Reset before validation so a failed or skipped check never stores the
+                // internal number from an earlier save; an empty number stores none.
+                _internalMemNumber = string.Empty;
                 if (!String.IsNullOrEmpty(txtMemNumber.Text))
                 {
-                    // Reset before validation so a failed or skipped check never stores the
-                    // internal number from an earlier save; when the number is left empty the
-                    // field keeps whatever value it last held.
-                    _internalMemNumber = string.Empty;
                     if (!cds.ValidateMemNumber(txtMemNumber.Text, out _internalMemNumber))
                     {
                         MessageBox.Show(this, WAConfigWizard.GetLanguageString("MSG_MEM_NUMBER_INVALID"), WAConfigWizard.GetLanguageString("MSG_TITLE_ERROR"), MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -289,12 +289,11 @@ namespace Wizard
                     }
                 }
 
-                // This block runs only when a MEM number was entered. With an empty number
-                // internalMemNumber keeps whatever an earlier save left in it, and saveData stores
-                // that value.
+                // The block below runs only when a MEM number was entered. With an empty number
+                // internalMemNumber stays empty, and saveData stores no internal number.
+                internalMemNumber = String.Empty;
                 if (!string.IsNullOrEmpty(txtMemNumber.Text))
                 {
-                    internalMemNumber = String.Empty;
                     // ValidateMemNumber is given the trimmed text. On success its out value is the
                     // internal form that saveData writes to MemInternalNumber.
                     if (!cds.ValidateMemNumber(txtMemNumber.Text, out internalMemNumber))

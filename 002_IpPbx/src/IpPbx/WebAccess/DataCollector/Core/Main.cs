@@ -497,9 +497,10 @@ namespace IpPbx.WebAccess.DataCollector.Core
             try
             {
                 // The session timestamp is written only by GetPhonebook. When it differs from the
-                // worker's last full retrieval, the session's RefIds and state baseline belong to
-                // an older phonebook, and the client is told to fetch the full phonebook again.
-                if (PhonebookWorker.LastFullPhonebookRetrieval != (DateTime)HttpContext.Current.Session["LastFullPhonebookRetrieval"])
+                // worker's last full retrieval, or the session holds none (Logout clears it), the
+                // session's RefIds and state baseline belong to an older phonebook, and the client
+                // is told to fetch the full phonebook again.
+                if (PhonebookWorker.LastFullPhonebookRetrieval != (DateTime?)HttpContext.Current.Session["LastFullPhonebookRetrieval"])
                 {
                     throw new WABaseException(IpPbxWeb.IpPbxResponseCode.RetrieveFullPhonebook);
                 }
